@@ -1,0 +1,9 @@
+namespace FenlaVio.RPMConnectorForGP
+{
+    /// <summary>
+    /// Holds no members.
+    /// </summary>
+    public class StoredProcedures
+    {
+    }
+}
