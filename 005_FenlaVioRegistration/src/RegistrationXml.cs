@@ -17,7 +17,7 @@ namespace FenlaVio.Registration
         /// After reading the fields, the signature is verified only if no errors were recorded.
         /// SignatureIsValid and RegistrationKeyHash are set only on success.
         /// </summary>
-        public RegistrationXml(string registrationXml) : base(registrationXml)
+        public RegistrationXml(string registrationXml = null) : base(registrationXml)
         {
             if (!this.IsEmpty && this.IsValid)
             {
