@@ -1,0 +1,39 @@
+using System;
+using System.Configuration;
+using System.DirectoryServices;
+
+namespace FenlaVio.Email
+{
+    /// <summary>
+    /// Resolves Exchange (EX:/ X.500) addresses to SMTP addresses through the directory.
+    /// </summary>
+    public class ActiveDirectory
+    {
+        /// <summary>
+        /// Returns the mail attribute of the directory user whose legacyExchangeDN is x500Address.
+        /// The search starts at the default directory entry, or at the LDAP path that the
+        /// ActiveDirectoryPath application setting names.
+        /// </summary>
+        public string GetEmailAddress(string x500Address)
+        {
+            string path = ConfigurationManager.AppSettings["ActiveDirectoryPath"];
+            using (DirectoryEntry root = string.IsNullOrEmpty(path) ? new DirectoryEntry() : new DirectoryEntry(path))
+            using (DirectorySearcher searcher = new DirectorySearcher(root))
+            {
+                searcher.Filter = "(legacyExchangeDN=" + EscapeFilterValue(x500Address) + ")";
+                searcher.PropertiesToLoad.Add("mail");
+                SearchResult result = searcher.FindOne();
+                if (result == null || result.Properties["mail"].Count == 0)
+                {
+                    throw new ArgumentException("No directory user with an e-mail address has the Exchange address " + x500Address + ".");
+                }
+                return (string)result.Properties["mail"][0];
+            }
+        }
+
+        private static string EscapeFilterValue(string value)
+        {
+            return value.Replace("\\", "\\5c").Replace("*", "\\2a").Replace("(", "\\28").Replace(")", "\\29").Replace("\0", "\\00");
+        }
+    }
+}

@@ -1,0 +1,126 @@
+// Stand-in for a Reporting Services 2005 report server, a server these machines lack. On
+// 127.0.0.1 at the port given on its command line it answers the ReportService2005.asmx SOAP calls
+// ListChildren and GetReportParameters from a catalog folder (by default catalog/ beside it):
+// sub-folders are folders, *.rdl files are reports (their Parameter elements: Name, Prompt, Type,
+// Nullable, AllowBlank, MultiValue, Default values) and *.rds files are data sources. An unknown
+// report path answers a SOAP fault.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Text;
+using System.Threading;
+using System.Xml.Linq;
+
+namespace ReportServerStub
+{
+    public static class Program
+    {
+        private static readonly XNamespace Soap = "http://schemas.xmlsoap.org/soap/envelope/";
+        private static readonly XNamespace Rs = "http://schemas.microsoft.com/sqlserver/2005/06/30/reporting/reportingservices";
+
+        public static void Main(string[] args)
+        {
+            Start(int.Parse(args[0]), args.Length > 1 ? args[1] : null);
+            Console.WriteLine("Report server stand-in listening on http://127.0.0.1:" + args[0] + "/ReportServer");
+            Thread.Sleep(Timeout.Infinite);
+        }
+
+        public static HttpListener Start(int port, string catalogFolder = null)
+        {
+            var catalog = Path.GetFullPath(catalogFolder ?? Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "catalog"));
+            var listener = new HttpListener();
+            listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
+            listener.Start();
+            new Thread(() =>
+            {
+                while (listener.IsListening)
+                {
+                    HttpListenerContext context;
+                    try { context = listener.GetContext(); }
+                    catch (Exception) { return; }
+                    ThreadPool.QueueUserWorkItem(_ => Handle(context, catalog));
+                }
+            }) { IsBackground = true }.Start();
+            return listener;
+        }
+
+        private static void Handle(HttpListenerContext context, string catalog)
+        {
+            try
+            {
+                string body;
+                using (var reader = new StreamReader(context.Request.InputStream, Encoding.UTF8))
+                    body = reader.ReadToEnd();
+                var call = XDocument.Parse(body).Root.Element(Soap + "Body").Elements().First();
+                XElement answer;
+                switch (call.Name.LocalName)
+                {
+                    case "ListChildren":
+                        answer = new XElement(Rs + "ListChildrenResponse", new XElement(Rs + "CatalogItems",
+                            ListChildren(catalog, (string)call.Element(Rs + "Item"), (bool)call.Element(Rs + "Recursive"))));
+                        break;
+                    case "GetReportParameters":
+                        answer = new XElement(Rs + "GetReportParametersResponse", new XElement(Rs + "Parameters",
+                            GetReportParameters(catalog, (string)call.Element(Rs + "Report"))));
+                        break;
+                    default:
+                        throw new InvalidOperationException("The operation " + call.Name.LocalName + " is not supported.");
+                }
+                Reply(context, 200, answer);
+            }
+            catch (Exception ex)
+            {
+                Reply(context, 500, new XElement(Soap + "Fault", new XElement("faultcode", "soap:Server"), new XElement("faultstring", ex.Message),
+                    new XElement("detail", new XElement("ErrorMessage", ex.Message))));
+            }
+        }
+
+        private static void Reply(HttpListenerContext context, int status, XElement content)
+        {
+            var bytes = Encoding.UTF8.GetBytes(new XDocument(new XElement(Soap + "Envelope", new XAttribute(XNamespace.Xmlns + "soap", Soap), new XElement(Soap + "Body", content))).ToString());
+            context.Response.StatusCode = status;
+            context.Response.ContentType = "text/xml; charset=utf-8";
+            context.Response.ContentLength64 = bytes.Length;
+            context.Response.OutputStream.Write(bytes, 0, bytes.Length);
+            context.Response.Close();
+        }
+
+        private static string ToFolder(string catalog, string itemPath) => Path.Combine(catalog, itemPath.Trim('/').Replace('/', Path.DirectorySeparatorChar));
+
+        private static IEnumerable<XElement> ListChildren(string catalog, string item, bool recursive)
+        {
+            var folder = ToFolder(catalog, item);
+            if (!Directory.Exists(folder))
+                throw new ArgumentException("The item '" + item + "' cannot be found.");
+            var option = recursive ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly;
+            var entries = Directory.GetDirectories(folder, "*", option).Select(d => new { Path = d, Type = "Folder" })
+                .Concat(Directory.GetFiles(folder, "*.rdl", option).Select(f => new { Path = f, Type = "Report" }))
+                .Concat(Directory.GetFiles(folder, "*.rds", option).Select(f => new { Path = f, Type = "DataSource" }))
+                .OrderBy(e => e.Path, StringComparer.Ordinal);
+            foreach (var entry in entries)
+            {
+                var relative = entry.Path.Substring(catalog.Length).Replace(Path.DirectorySeparatorChar, '/');
+                var name = entry.Type == "Folder" ? Path.GetFileName(entry.Path) : Path.GetFileNameWithoutExtension(entry.Path);
+                var path = relative.Substring(0, relative.LastIndexOf('/') + 1) + name;
+                yield return new XElement(Rs + "CatalogItem", new XElement(Rs + "Name", name), new XElement(Rs + "Path", path), new XElement(Rs + "Type", entry.Type));
+            }
+        }
+
+        private static IEnumerable<XElement> GetReportParameters(string catalog, string report)
+        {
+            var file = ToFolder(catalog, report) + ".rdl";
+            if (!File.Exists(file))
+                throw new ArgumentException("The item '" + report + "' cannot be found.");
+            return XElement.Load(file).Elements("Parameter").Select(p => new XElement(Rs + "ReportParameter",
+                new XElement(Rs + "Name", (string)p.Attribute("Name")),
+                new XElement(Rs + "Type", (string)p.Attribute("Type") ?? "String"),
+                new XElement(Rs + "Nullable", (string)p.Attribute("Nullable") ?? "false"),
+                new XElement(Rs + "AllowBlank", (string)p.Attribute("AllowBlank") ?? "false"),
+                new XElement(Rs + "MultiValue", (string)p.Attribute("MultiValue") ?? "false"),
+                new XElement(Rs + "Prompt", (string)p.Attribute("Prompt") ?? ""),
+                p.Elements("Default").Any() ? new XElement(Rs + "DefaultValues", p.Elements("Default").Select(d => new XElement(Rs + "Value", d.Value))) : null));
+        }
+    }
+}
