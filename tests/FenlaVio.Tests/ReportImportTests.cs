@@ -61,6 +61,7 @@ namespace FenlaVio.Tests
         [Fact]
         public void Sql_report_lists_past_the_size_limit_go_to_the_data_file()
         {
+            File.Delete(Path.Combine(DataFolder, "DRM_GetAllSqlReports.xml"));
             for (int i = 0; i < 60; i++)
                 WriteFile($"Catalog/Month End/Report {i:00}.rdl", "<Report><Parameter Name=\"Period\" Prompt=\"" + new string('p', 500) + "\" /></Report>");
             var url = StartReportServer(Path.Combine(Dir, "Catalog"), out var server);
@@ -120,6 +121,7 @@ namespace FenlaVio.Tests
         [Fact]
         public void Crystal_report_lists_past_the_size_limit_go_to_the_data_file()
         {
+            File.Delete(Path.Combine(DataFolder, "DRM_GetAllCrystalReports.xml"));
             for (int i = 0; i < 60; i++)
                 WriteFile($"Reports/Report {i:00}.rpt", "<CrystalReport><Parameter Name='Period' Prompt='" + new string('p', 500) + "' /></CrystalReport>");
 
