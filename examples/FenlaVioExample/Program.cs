@@ -3,6 +3,8 @@
 //        FenlaVioExample.exe sqlreports REPORT_SERVER_URL [REPORT_NAME]
 //        FenlaVioExample.exe crystalreports FOLDER_OR_RPT_FILE
 //        FenlaVioExample.exe smtp SERVER PORT FROM TO [ATTACHMENT]
+//        FenlaVioExample.exe crm CRM_SERVICE_URL [ORGANIZATION] [USER]
+//        FenlaVioExample.exe crmmail EMAIL_OPTIONS_XML_FILE [ATTACHMENT]
 using System;
 using System.Collections;
 using System.IO;
@@ -54,6 +56,33 @@ static class Program
                 var smtp = new SmtpMessage { EmailOptionsNode = options.DocumentElement, Attachments = new ArrayList(args.Length > 5 ? new[] { args[5] } : new string[0]) };
                 smtp.Create();
                 Console.WriteLine(smtp.Error == "" ? "Sent." : smtp.Error);
+                break;
+            case "crm":
+                var crm = new CrmToolbox { WebServiceUrl = args[1], OrganizationName = args.Length > 2 ? args[2] : "", UserName = args.Length > 3 ? args[3] : "" };
+                crm.ConnectToCrm();
+                Console.WriteLine("Services: " + crm.CrmSvc?.Url + " " + crm.MetadataSvc?.Url + " " + crm.DiscoverySvc?.Url);
+                Console.WriteLine("Organizations: " + crm.GetOrganizations());
+                Console.WriteLine("Accounts: " + crm.GetAccounts(""));
+                Console.WriteLine("Account: " + crm.GetAccountDetails("ac000001-0000-4000-8000-000000000001"));
+                Console.WriteLine("Contacts: " + crm.GetContacts("N"));
+                Console.WriteLine("Contact: " + crm.GetContactDetails("c0000001-0000-4000-8000-000000000001"));
+                Console.WriteLine("Leads: " + crm.GetLeads(""));
+                Console.WriteLine("Lead: " + crm.GetLeadDetails("1e000001-0000-4000-8000-000000000001"));
+                Console.WriteLine("Queues: " + crm.GetQueues(""));
+                Console.WriteLine("Users: " + crm.GetSystemUsers(""));
+                Console.WriteLine("User: " + crm.GetSystemUserDetails("5a1e0001-0000-4000-8000-000000000001"));
+                Console.WriteLine("Opportunities: " + crm.GetEntityInstances("opportunity", ""));
+                Console.WriteLine("Template types: " + crm.GetEmailTemplateTypes());
+                Console.WriteLine("Templates: " + crm.GetEmailTemplates("1"));
+                Console.WriteLine("Regarding: " + crm.GetRegardingEntities("email"));
+                Console.WriteLine("Error: " + crm.Error);
+                break;
+            case "crmmail":
+                var mailOptions = new XmlDocument();
+                mailOptions.Load(args[1]);
+                var crmMessage = new CrmMessage { EmailOptionsNode = mailOptions.DocumentElement, Attachments = new ArrayList(args.Length > 2 ? new[] { args[2] } : new string[0]) };
+                crmMessage.Create();
+                Console.WriteLine(crmMessage.Error == "" ? "Created." : crmMessage.Error);
                 break;
         }
         if (toolbox.Error != "")
