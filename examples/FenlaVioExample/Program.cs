@@ -5,6 +5,7 @@
 //        FenlaVioExample.exe smtp SERVER PORT FROM TO [ATTACHMENT]
 //        FenlaVioExample.exe crm CRM_SERVICE_URL [ORGANIZATION] [USER]
 //        FenlaVioExample.exe crmmail EMAIL_OPTIONS_XML_FILE [ATTACHMENT]
+//        FenlaVioExample.exe outlook EMAIL_OPTIONS_XML_FILE [ATTACHMENT]
 using System;
 using System.Collections;
 using System.IO;
@@ -83,6 +84,13 @@ static class Program
                 var crmMessage = new CrmMessage { EmailOptionsNode = mailOptions.DocumentElement, Attachments = new ArrayList(args.Length > 2 ? new[] { args[2] } : new string[0]) };
                 crmMessage.Create();
                 Console.WriteLine(crmMessage.Error == "" ? "Created." : crmMessage.Error);
+                break;
+            case "outlook":
+                var outlookOptions = new XmlDocument();
+                outlookOptions.Load(args[1]);
+                var outlookMessage = new OutlookMessage { EmailOptionsNode = outlookOptions.DocumentElement, Attachments = new ArrayList(args.Length > 2 ? new[] { args[2] } : new string[0]) };
+                outlookMessage.Create();
+                Console.WriteLine(outlookMessage.Error == "" ? "Created." : outlookMessage.Error);
                 break;
         }
         if (toolbox.Error != "")

@@ -10,12 +10,17 @@ namespace FenlaVio.Email
     public class ActiveDirectory
     {
         /// <summary>
-        /// Returns the mail attribute of the directory user whose legacyExchangeDN is x500Address.
+        /// Returns the mail attribute of the directory user whose legacyExchangeDN is x500Address
+        /// (Outlook writes it with an "EX:" prefix, which is not part of the directory value).
         /// The search starts at the default directory entry, or at the LDAP path that the
         /// ActiveDirectoryPath application setting names.
         /// </summary>
         public string GetEmailAddress(string x500Address)
         {
+            if (x500Address.StartsWith("EX:", StringComparison.OrdinalIgnoreCase))
+            {
+                x500Address = x500Address.Substring(3);
+            }
             string path = ConfigurationManager.AppSettings["ActiveDirectoryPath"];
             using (DirectoryEntry root = string.IsNullOrEmpty(path) ? new DirectoryEntry() : new DirectoryEntry(path))
             using (DirectorySearcher searcher = new DirectorySearcher(root))
@@ -23,7 +28,7 @@ namespace FenlaVio.Email
                 searcher.Filter = "(legacyExchangeDN=" + EscapeFilterValue(x500Address) + ")";
                 searcher.PropertiesToLoad.Add("mail");
                 SearchResult result = searcher.FindOne();
-                if (result == null || result.Properties["mail"].Count == 0)
+                if (result == null || result.Properties["mail"] == null || result.Properties["mail"].Count == 0)
                 {
                     throw new ArgumentException("No directory user with an e-mail address has the Exchange address " + x500Address + ".");
                 }
