@@ -21,7 +21,10 @@ namespace FenlaVio.Email
             {
                 x500Address = x500Address.Substring(3);
             }
-            string path = ConfigurationManager.AppSettings["ActiveDirectoryPath"];
+            // Read from the host's configuration file itself: under Mono the cached AppSettings can lose
+            // it once the web-service proxies have loaded their settings.
+            ExeConfigurationFileMap map = new ExeConfigurationFileMap { ExeConfigFilename = AppDomain.CurrentDomain.SetupInformation.ConfigurationFile };
+            string path = ConfigurationManager.OpenMappedExeConfiguration(map, ConfigurationUserLevel.None).AppSettings.Settings["ActiveDirectoryPath"]?.Value;
             using (DirectoryEntry root = string.IsNullOrEmpty(path) ? new DirectoryEntry() : new DirectoryEntry(path))
             using (DirectorySearcher searcher = new DirectorySearcher(root))
             {
