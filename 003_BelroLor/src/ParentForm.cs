@@ -68,6 +68,10 @@ namespace BelroLor
 
 		private void ParentForm_Load(object sender, EventArgs e)
 		{
+			// Mono raises Load again when ShowInTaskbar recreates the window handle; the batch
+			// file is processed once.
+			if (tools != null)
+				return;
 			string version = FileVersionInfo.GetVersionInfo(System.Reflection.Assembly.GetExecutingAssembly().Location).FileVersion;
 			Text = Text + " - Version: " + version;
 			tools = new Toolbox();

@@ -15,7 +15,15 @@ namespace BelroLor
 			// both calls precede Application.Run.
 			Application.EnableVisualStyles();
 			Application.SetCompatibleTextRenderingDefault(false);
-			Application.Run(new ParentForm());
+			try
+			{
+				Application.Run(new ParentForm());
+			}
+			catch (ObjectDisposedException e) when (e.ObjectName == typeof(ParentForm).FullName)
+			{
+				// Mono shows the main form after its Load event even when Load closed it (missing
+				// batch file, DisplayResults=False); the program has ended by then.
+			}
 		}
     }
 }

@@ -63,14 +63,14 @@ namespace CrystalDecisions.Windows.Forms
             ReportSource = report;
         }
 
-        public bool ShowCloseButton { get => close.Visible; set => close.Visible = value; }
-        public bool ShowExportButton { get => export.Visible; set => export.Visible = value; }
-        public bool ShowGotoPageButton { get => gotoPage.Visible; set => gotoPage.Visible = value; }
-        public bool ShowGroupTreeButton { get => groupTree.Visible; set => groupTree.Visible = value; }
-        public bool ShowPageNavigateButtons { get => navigate.Visible; set => navigate.Visible = value; }
-        public bool ShowPrintButton { get => print.Visible; set => print.Visible = value; }
-        public bool ShowRefreshButton { get => refresh.Visible; set => refresh.Visible = value; }
-        public bool ShowTextSearchButton { get => search.Visible; set => search.Visible = value; }
-        public bool ShowZoomButton { get => zoom.Visible; set => zoom.Visible = value; }
+        public bool ShowCloseButton { get => close.Available; set => close.Available = value; }
+        public bool ShowExportButton { get => export.Available; set => export.Available = value; }
+        public bool ShowGotoPageButton { get => gotoPage.Available; set => gotoPage.Available = value; }
+        public bool ShowGroupTreeButton { get => groupTree.Available; set => groupTree.Available = value; }
+        public bool ShowPageNavigateButtons { get => navigate.Available; set => navigate.Available = value; }
+        public bool ShowPrintButton { get => print.Available; set => print.Available = value; }
+        public bool ShowRefreshButton { get => refresh.Available; set => refresh.Available = value; }
+        public bool ShowTextSearchButton { get => search.Available; set => search.Available = value; }
+        public bool ShowZoomButton { get => zoom.Available; set => zoom.Available = value; }
     }
 }

@@ -2,10 +2,10 @@ using System;
 using System.Collections;
 using System.Xml;
 using System.IO;
-using PdfSharp.Drawing;
-using PdfSharp.Pdf;
-using PdfSharp.Pdf.IO;
-using PdfSharp.Pdf.Security;
+using PdfSharpCore.Drawing;
+using PdfSharpCore.Pdf;
+using PdfSharpCore.Pdf.IO;
+using PdfSharpCore.Pdf.Security;
 
 namespace BelroLor.Common
 {

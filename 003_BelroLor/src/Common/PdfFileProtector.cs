@@ -1,9 +1,9 @@
 using System;
 using System.Xml;
 using System.IO;
-using PdfSharp.Pdf;
-using PdfSharp.Pdf.IO;
-using PdfSharp.Pdf.Security;
+using PdfSharpCore.Pdf;
+using PdfSharpCore.Pdf.IO;
+using PdfSharpCore.Pdf.Security;
 
 namespace BelroLor.Common
 {
