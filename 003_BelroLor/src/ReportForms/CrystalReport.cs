@@ -782,6 +782,7 @@ namespace BelroLor.ReportForms
 			this.reportViewer1.Name = "reportViewer1";
 			this.reportViewer1.Size = new System.Drawing.Size(736, 608);
 			this.reportViewer1.TabIndex = 0;
+			this.reportViewer1.ReportRefresh += new CrystalDecisions.Windows.Forms.RefreshEventHandler(this.reportViewer1_ReportRefresh);
 			// 
 			// CrystalReport
 			// 
