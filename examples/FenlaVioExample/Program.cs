@@ -79,21 +79,24 @@ static class Program
                 Console.WriteLine("Error: " + crm.Error);
                 break;
             case "crmmail":
-                var mailOptions = new XmlDocument();
-                mailOptions.Load(args[1]);
-                var crmMessage = new CrmMessage { EmailOptionsNode = mailOptions.DocumentElement, Attachments = new ArrayList(args.Length > 2 ? new[] { args[2] } : new string[0]) };
+                var crmMessage = new CrmMessage { EmailOptionsNode = Load(args[1]), Attachments = new ArrayList(args.Length > 2 ? new[] { args[2] } : new string[0]) };
                 crmMessage.Create();
                 Console.WriteLine(crmMessage.Error == "" ? "Created." : crmMessage.Error);
                 break;
             case "outlook":
-                var outlookOptions = new XmlDocument();
-                outlookOptions.Load(args[1]);
-                var outlookMessage = new OutlookMessage { EmailOptionsNode = outlookOptions.DocumentElement, Attachments = new ArrayList(args.Length > 2 ? new[] { args[2] } : new string[0]) };
+                var outlookMessage = new OutlookMessage { EmailOptionsNode = Load(args[1]), Attachments = new ArrayList(args.Length > 2 ? new[] { args[2] } : new string[0]) };
                 outlookMessage.Create();
                 Console.WriteLine(outlookMessage.Error == "" ? "Created." : outlookMessage.Error);
                 break;
         }
         if (toolbox.Error != "")
             Console.WriteLine("Error: " + toolbox.Error);
+    }
+
+    static XmlNode Load(string emailOptionsFile)
+    {
+        var options = new XmlDocument();
+        options.Load(emailOptionsFile);
+        return options.DocumentElement;
     }
 }

@@ -9,6 +9,11 @@ using System.Windows.Forms;
 using System.Xml.Linq;
 using BelroLor;
 using FenlaVio;
+using PdfSharpCore.Pdf;
+using PdfSharpCore.Pdf.IO;
+
+// The tests share the printer, the environment and WinForms' open forms: one at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
 namespace BelroLor.Tests
 {
@@ -67,6 +72,26 @@ namespace BelroLor.Tests
             for (int i = 0; i < 40 && (!File.Exists(log) || File.ReadAllLines(log).Length < expected); i++)
                 System.Threading.Thread.Sleep(250);
             return File.ReadAllLines(log);
+        }
+
+        /// <summary>Where the cups-pdf printer writes what it prints (Out in /etc/cups/cups-pdf.conf).</summary>
+        private static readonly string PrinterOutput = System.IO.Path.Combine(Environment.GetEnvironmentVariable("HOME"), "PDF");
+
+        protected static int PrintedCount() => Directory.Exists(PrinterOutput) ? Directory.GetFiles(PrinterOutput).Length : 0;
+
+        /// <summary>The first page of what the printer printed after the first <paramref name="before"/> files, or null.</summary>
+        protected static PdfPage PrintedPage(int before)
+        {
+            for (int i = 0; i < 60; i++)
+            {
+                System.Threading.Thread.Sleep(500);
+                if (PrintedCount() > before)
+                {
+                    System.Threading.Thread.Sleep(1000);
+                    return PdfReader.Open(Directory.GetFiles(PrinterOutput).OrderBy(File.GetLastWriteTimeUtc).Last(), PdfDocumentOpenMode.Import).Pages[0];
+                }
+            }
+            return null;
         }
 
         protected static Process StartProgram(string workingDirectory, params string[] arguments)

@@ -125,23 +125,13 @@ namespace BelroLor.Tests
         [Fact]
         public void A_crystal_report_prints_on_the_named_printer()
         {
-            var output = Path.Combine(Environment.GetEnvironmentVariable("HOME"), "PDF");
-            var before = Directory.Exists(output) ? Directory.GetFiles(output).Length : 0;
+            var before = PrintedCount();
 
             var form = Run(Batch("Print", Crystal(new XElement("Destination", "Printer"), new XElement("Orientation", "Landscape"),
                 new XElement("PrinterOptions", new XElement("PrinterName", "PDF"), new XElement("PaperSource", "Auto"), new XElement("Copies", "1")))));
 
             Assert.StartsWith("Report was printed successfully.", Results(form, "Report1"));
-            string printed = null;
-            for (int i = 0; i < 60 && printed == null; i++)
-            {
-                Thread.Sleep(500);
-                if (Directory.Exists(output) && Directory.GetFiles(output).Length > before)
-                    printed = Directory.GetFiles(output).OrderBy(File.GetLastWriteTimeUtc).Last();
-            }
-            Assert.NotNull(printed);
-            Thread.Sleep(1000);
-            var page = PdfReader.Open(printed, PdfDocumentOpenMode.Import).Pages[0];
+            var page = PrintedPage(before);
             Assert.True(page.Width > page.Height);
         }
 
