@@ -63,8 +63,6 @@ namespace CrystalDecisions.Shared
 
         public int Count => values.Count;
 
-        public ParameterValue this[int index] => values[index];
-
         public void Add(ParameterValue value) => values.Add(value);
 
         public IEnumerator GetEnumerator() => values.GetEnumerator();
@@ -91,10 +89,6 @@ namespace CrystalDecisions.Shared
         private readonly List<ParameterField> fields;
 
         internal ParameterFields(List<ParameterField> fields) { this.fields = fields; }
-
-        public int Count => fields.Count;
-
-        public ParameterField this[string name] => fields.FirstOrDefault(f => f.Name == name);
 
         public IEnumerator GetEnumerator() => fields.GetEnumerator();
     }

@@ -176,6 +176,5 @@ namespace FenlaVio.CrmSvc
     [XmlType(Namespace = CrmService.Ns)]
     public class SendEmailResponse : Response
     {
-        public string Subject;
     }
 }

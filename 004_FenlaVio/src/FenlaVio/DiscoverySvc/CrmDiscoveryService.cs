@@ -54,6 +54,5 @@ namespace FenlaVio.DiscoverySvc
     {
         public Guid OrganizationId;
         public string OrganizationName;
-        public string FriendlyName;
     }
 }

@@ -88,7 +88,6 @@ namespace FenlaVio.MetadataSvc
     [XmlType(Namespace = MetadataService.Ns)]
     public class EntityMetadata
     {
-        public string LogicalName;
         public string PrimaryField;
         public CrmLabel DisplayName;
         public OneToManyMetadata[] ManyToOneRelationships;
@@ -98,7 +97,6 @@ namespace FenlaVio.MetadataSvc
     public class OneToManyMetadata
     {
         public string ReferencedEntity;
-        public string ReferencingEntity;
         public CrmBoolean IsValidForAdvancedFind;
         public SecurityTypes SecurityType;
     }
@@ -115,7 +113,6 @@ namespace FenlaVio.MetadataSvc
     [XmlInclude(typeof(PicklistAttributeMetadata))]
     public class AttributeMetadata
     {
-        public string LogicalName;
     }
 
     [XmlType(Namespace = MetadataService.Ns)]
@@ -142,7 +139,6 @@ namespace FenlaVio.MetadataSvc
     public class LocLabel
     {
         public string Label;
-        public int LanguageCode;
     }
 
     [XmlType(Namespace = MetadataService.Ns)]

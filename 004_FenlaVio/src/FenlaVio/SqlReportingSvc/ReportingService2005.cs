@@ -35,7 +35,6 @@ namespace FenlaVio.SqlReportingSvc
     [XmlType(Namespace = ReportingService2005.Ns)]
     public class CatalogItem
     {
-        public string Name;
         public string Path;
         public ItemTypeEnum Type;
     }
