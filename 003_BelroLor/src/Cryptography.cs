@@ -78,14 +78,10 @@ namespace BelroLor
 			{
 				return "Error. Input Data is not base64 encoded.";
 			}
-			long Num = 0; long Length = strData.Length;
 			try
 			{
-				while (Length >= Num)
-				{
-					DES.Write(byKey, 0, byKey.Length);
-					Num = (outStr.Length + Convert.ToUInt32((byKey.Length / DDesCP.BlockSize) * DDesCP.BlockSize));
-				}
+				DES.Write(byKey, 0, byKey.Length);
+				DES.FlushFinalBlock();
 
 				ASCIIEncoding AE = new ASCIIEncoding();
 

@@ -329,6 +329,7 @@ namespace BelroLor
 		{
 			UpdateProgress("Processing " + reportNumber.ToString() + " of " + reportCount.ToString() + " reports...");
 			string error = "";
+			StoreParameters(null, null);
 
 			// e.g. "Report7"; the number comes from the running counter, not from the position
 			// within the batch.
@@ -879,6 +880,7 @@ namespace BelroLor
 			// ProcessReportBatch replaces the BranchName children, so the re-run reports get new
 			// ReportN names.
 			ProcessReportBatch();
+			batchNumber++;
 			FinishedProcessingReports();
 
 			// since we've refreshed the tree, we can't keep the XML tree displayed if that is how we had it

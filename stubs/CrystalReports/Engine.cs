@@ -172,7 +172,12 @@ namespace CrystalDecisions.CrystalReports.Engine
             {
                 document.DocumentName = title;
                 if (!string.IsNullOrEmpty(PrintOptions.PrinterName))
+                {
+                    // Mono throws inside its printing code for a name that is not installed.
+                    if (!PrinterSettings.InstalledPrinters.Cast<string>().Contains(PrintOptions.PrinterName))
+                        throw new CrystalReportsException("Printer " + PrintOptions.PrinterName + " was not found.");
                     document.PrinterSettings.PrinterName = PrintOptions.PrinterName;
+                }
                 if (!document.PrinterSettings.IsValid)
                     throw new CrystalReportsException("Printer " + document.PrinterSettings.PrinterName + " was not found.");
                 document.PrinterSettings.Copies = (short)nCopies;

@@ -136,8 +136,8 @@ namespace Microsoft.Reporting.WinForms
             refresh.Click += (s, e) => RefreshReport();
             var panel = new Panel { Dock = DockStyle.Fill, AutoScroll = true };
             panel.Controls.Add(page);
-            Controls.Add(panel);
             Controls.Add(message);
+            Controls.Add(panel);
             Controls.Add(toolbar);
         }
 

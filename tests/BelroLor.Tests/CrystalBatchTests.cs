@@ -75,7 +75,8 @@ namespace BelroLor.Tests
         {
             var form = Run(Batch("Export",
                 Crystal(ExportTo(InDir("out/Statement.pdf"))), Crystal(ExportTo(InDir("out/Statement.htm"))),
-                Crystal(ExportTo(InDir("out/Statement.xls"))), Crystal(ExportTo(InDir("out/Statement.doc"))), Crystal(ExportTo(InDir("out/Statement.txt")))));
+                Crystal(ExportTo(InDir("out/Statement.xls"))), Crystal(ExportTo(InDir("out/Statement.doc"))), Crystal(ExportTo(InDir("out/Statement.txt"))),
+                Report(new XElement("Type", "Excel"))));
 
             Assert.Equal(1, PdfReader.Open(InDir("out/Statement.pdf"), PdfDocumentOpenMode.Import).PageCount);
             var html = InDir("out/Statement/Statement.htm");
@@ -89,6 +90,7 @@ namespace BelroLor.Tests
             Assert.Equal(File.ReadAllText(InDir("out/Statement.doc")), ReportText(InDir("out/Statement.xls")));
             Assert.StartsWith("Unable to export report.\n\ntxt is not a recognized filetype for exporting.", Results(form, "Report5"));
             Assert.Contains("CustomerID: AARONFIT0001\n\n\n     CustomerID: ADAMPARK0001", Results(form, "Report1"));
+            Assert.DoesNotContain("CustomerID", Results(form, "Report6"));
         }
 
         [Fact]

@@ -164,19 +164,26 @@ namespace BelroLor.Tests
         }
 
         [Fact]
-        public void Run_Batch_Again_replaces_the_batch_and_its_pages()
+        public void Run_Batch_Again_reruns_the_clicked_batch_under_a_new_number()
         {
-            var form = Run(Batch("Again", Report(new XElement("Type", "Excel"), new XElement("FileName", OpenableReport("Budget.xlsx")))));
+            var form = Run(Batch("Excel", Report(new XElement("Type", "Excel"), new XElement("FileName", OpenableReport("Budget.xlsx")))),
+                Batch("Word", Report(new XElement("Type", "Word"), new XElement("FileName", OpenableReport("Letter.docx")))));
             var tree = Tree(form);
-            tree.SelectedNode = tree.Nodes[0];
+            void rerun(string batch)
+            {
+                tree.SelectedNode = tree.Nodes[batch];
+                Call(form, "mnuReRunBatch_Click", this, EventArgs.Empty);
+            }
 
-            Call(form, "mnuReRunBatch_Click", this, EventArgs.Empty);
+            rerun("Batch1");
+            rerun("Batch2");
+            rerun("Batch4");
 
-            Assert.Single(tree.Nodes);
-            Assert.Equal("Report2", tree.Nodes[0].Nodes[0].Name);
+            Assert.Equal(new[] { "3: Excel", "5: Word" }, tree.Nodes.Cast<TreeNode>().Select(n => n.Text));
+            Assert.Equal("Report5", tree.Nodes["Batch5"].Nodes[0].Name);
             Assert.Null(Page(form, "Report1"));
-            Assert.NotNull(Page(form, "Report2"));
-            Assert.Equal(2, Opened(2).Length);
+            Assert.NotNull(Page(form, "Report5"));
+            Assert.Equal(new[] { "Budget.xlsx", "Budget.xlsx", "Letter.docx", "Letter.docx", "Letter.docx" }, Opened(5).Select(Path.GetFileName).OrderBy(f => f));
         }
     }
 }

@@ -89,6 +89,8 @@ namespace FenlaVio.Tests
 
             Assert.NotEqual("pa$$ word", encrypted);
             Assert.Equal("pa$$ word", new BelroLor.Cryptography().DecryptData(encrypted));
+            var longPassword = new string('x', 60);
+            Assert.Equal(longPassword, new BelroLor.Cryptography().DecryptData(toolbox.Encrypt(longPassword)));
             Assert.Equal("1.1.0.0", toolbox.GetVersion());
             Assert.Equal("&quot;A&quot; &amp; &lt;B&gt; &apos;", toolbox.EscapeXmlChars("\"A\" & <B> '"));
         }
