@@ -13,15 +13,7 @@ namespace FoundationProducts
         {
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
-            try
-            {
-                Application.Run(new frmMain());
-            }
-            catch (ObjectDisposedException e) when (e.ObjectName == typeof(frmMain).FullName)
-            {
-                // Mono shows the main form after its Load event even when Load ended the program
-                // (missing configuration); the program has ended by then.
-            }
+            Application.Run(new frmMain());
         }
     }
 }

@@ -45,30 +45,37 @@ namespace FoundationProducts
 
         private void frmMain_Load(object sender, EventArgs e)
         {
-            if (Globals.SourceFolderPath == "")
+            try
             {
-                Globals.SourceFolderPath = Path.GetDirectoryName(Application.ExecutablePath) + @"\Resources";
+                if (Globals.SourceFolderPath == "")
+                {
+                    Globals.SourceFolderPath = Path.GetDirectoryName(Application.ExecutablePath) + @"\Resources";
+                }
+                string fileName = Globals.SourceFolderPath + @"\Configuration.xml";
+                if (!File.Exists(fileName))
+                {
+                    MessageBox.Show("The required configuration file is missing.", "An error occurred");
+                    Application.Exit();
+                    return;
+                }
+                XmlDocument xDoc = new XmlDocument();
+                xDoc.Load(fileName);
+                string productName = this._tools.GetNodeValue(xDoc.SelectSingleNode("Configuration/ProductInfo"), "ProductName", "");
+                this.Text = "Alrovan Software " + productName + " Installation";
+                this.lblIntro.Text = "Welcome to the " + productName + " installation.";
+                foreach (XmlNode file in xDoc.SelectNodes("Configuration/RequiredFiles/File"))
+                {
+                    string displayName = this._tools.GetNodeValue(file, "IfInstalledDisplayName", "");
+                    int row = this.dGridFiles.Rows.Add(this._tools.GetNodeValue(file, "Name", ""), this._tools.GetNodeValue(file, "Label", ""),
+                        this._tools.GetNodeValue(file, "Version", ""), displayName != "" && this._tools.AlreadyInstalled(displayName) ? "Already installed ..." : "");
+                    this.dGridFiles.Rows[row].Cells[1].ToolTipText = this._tools.GetNodeValue(file, "Description", "");
+                }
+                this.dGridFiles.ClearSelection();
             }
-            string fileName = Globals.SourceFolderPath + @"\Configuration.xml";
-            if (!File.Exists(fileName))
+            catch (Exception exception)
             {
-                MessageBox.Show("The required configuration file is missing.", "An error occurred");
-                Application.Exit();
-                return;
+                MessageBox.Show(exception.ToString(), "An Exception Occurred", MessageBoxButtons.OK, MessageBoxIcon.Hand);
             }
-            XmlDocument xDoc = new XmlDocument();
-            xDoc.Load(fileName);
-            string productName = this._tools.GetNodeValue(xDoc.SelectSingleNode("Configuration/ProductInfo"), "ProductName", "");
-            this.Text = "Alrovan Software " + productName + " Installation";
-            this.lblIntro.Text = "Welcome to the " + productName + " installation.";
-            foreach (XmlNode file in xDoc.SelectNodes("Configuration/RequiredFiles/File"))
-            {
-                string displayName = this._tools.GetNodeValue(file, "IfInstalledDisplayName", "");
-                int row = this.dGridFiles.Rows.Add(this._tools.GetNodeValue(file, "Name", ""), this._tools.GetNodeValue(file, "Label", ""),
-                    this._tools.GetNodeValue(file, "Version", ""), displayName != "" && this._tools.AlreadyInstalled(displayName) ? "Already installed ..." : "");
-                this.dGridFiles.Rows[row].Cells[1].ToolTipText = this._tools.GetNodeValue(file, "Description", "");
-            }
-            this.dGridFiles.ClearSelection();
         }
 
         private void InitializeComponent()

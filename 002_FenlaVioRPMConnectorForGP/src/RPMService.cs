@@ -87,9 +87,9 @@ namespace FenlaVio.RPMConnectorForGP
             {
                 // Load the entire file contents as UTF-8 text
                 string xmlPayload = File.ReadAllText(xmlInputFilePath, Encoding.UTF8);
-                // Quotes are backslash-escaped because the payload is wrapped in single quotes
-                // just below.
-                xmlPayload = xmlPayload.Replace("'", "\\'").Replace("\"", "\\\"");
+                // Backslashes, then quotes, are backslash-escaped because the payload is wrapped in
+                // single quotes just below.
+                xmlPayload = xmlPayload.Replace("\\", "\\\\").Replace("'", "\\'").Replace("\"", "\\\"");
 
                 // Wrap the string in single quotes so it's sent as a standalone JSON scalar
                 xmlPayload = "'" + xmlPayload + "'";

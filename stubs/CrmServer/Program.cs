@@ -24,6 +24,7 @@ namespace CrmServerStub
         private static readonly XNamespace Soap = "http://schemas.xmlsoap.org/soap/envelope/";
         private static readonly XNamespace Xsi = "http://www.w3.org/2001/XMLSchema-instance";
         private static readonly XNamespace Ws = "http://schemas.microsoft.com/crm/2007/WebServices";
+        private static readonly XNamespace Core = "http://schemas.microsoft.com/crm/2007/CoreTypes";
         private static readonly XNamespace Discovery = "http://schemas.microsoft.com/crm/2007/CrmDiscoveryService";
 
         private readonly XElement data;
@@ -85,7 +86,7 @@ namespace CrmServerStub
                         answer = Answer(Discovery, "Execute", DiscoveryExecute(call.Element(Discovery + "Request")));
                     else
                     {
-                        CheckOrganization(envelope.Element(Soap + "Header")?.Element(Ws + "CrmAuthenticationToken")?.Element(Ws + "OrganizationName")?.Value);
+                        CheckOrganization(envelope.Element(Soap + "Header")?.Element(Ws + "CrmAuthenticationToken")?.Element(Core + "OrganizationName")?.Value);
                         if (path.EndsWith("/metadataservice.asmx"))
                             answer = Answer(Ws, "Execute", MetadataExecute(call.Element(Ws + "Request")));
                         else if (call.Name == Ws + "Fetch")

@@ -63,14 +63,14 @@ namespace FenlaVio.RPMConnectorForGP.Tests
         [Fact]
         public void GetPriceService_posts_the_xml_and_streams_the_priced_answer()
         {
-            var xmlIn = WriteFile("in.xml", "<PriceRequest><Line Note='Bob&apos;s \"rush\"'><Quantity>3</Quantity><UnitPrice>10.50</UnitPrice></Line></PriceRequest>");
+            var xmlIn = WriteFile("in.xml", "<PriceRequest><Line Note='Bob&apos;s \"rush\" C:\\temp\\new'><Quantity>3</Quantity><UnitPrice>10.50</UnitPrice></Line></PriceRequest>");
             var xmlOut = Path.Combine(_dir, "out.xml");
 
             Assert.Null(RPMService.GetPriceService("TWO", _url, xmlIn, xmlOut));
 
             var answer = System.Xml.Linq.XDocument.Load(xmlOut);
             Assert.Equal("31.50", answer.Root.Element("Line").Element("ExtendedPrice").Value);
-            Assert.Equal("Bob's \"rush\"", answer.Root.Element("Line").Attribute("Note").Value);
+            Assert.Equal("Bob's \"rush\" C:\\temp\\new", answer.Root.Element("Line").Attribute("Note").Value);
         }
 
         [Fact]

@@ -90,8 +90,8 @@ namespace FenlaVio.Tests
         [Fact]
         public void GetAllCrystalReports_describes_the_prompting_parameters_of_every_report_file()
         {
-            WriteFile("Reports/Statement.rpt", Statement);
-            WriteFile("Reports/Sales/Broken.rpt", "<Report/>");
+            WriteFile("Reports/Broken.rpt", "<Report/>");
+            WriteFile("Reports/Sales/Statement.rpt", Statement);
             WriteFile("Reports/notes.txt", "not a report");
 
             var reports = Parse(toolbox.GetAllCrystalReports(Path.Combine(Dir, "Reports")));

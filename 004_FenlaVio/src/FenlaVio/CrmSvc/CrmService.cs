@@ -44,7 +44,7 @@ namespace FenlaVio.CrmSvc
         }
     }
 
-    [XmlType(Namespace = CrmService.Ns)]
+    [XmlType(Namespace = "http://schemas.microsoft.com/crm/2007/CoreTypes")]
     [XmlRoot(Namespace = CrmService.Ns, IsNullable = false)]
     public class CrmAuthenticationToken : SoapHeader
     {

@@ -38,6 +38,7 @@ namespace FenlaVio.Importing
             string reports = "";
             StringBuilder arrReport = new StringBuilder();
             ReportDocument report = null;
+            error = "";
 
             try
             {

@@ -28,7 +28,7 @@ namespace FenlaVio.MetadataSvc
         }
     }
 
-    [XmlType(Namespace = MetadataService.Ns)]
+    [XmlType(Namespace = "http://schemas.microsoft.com/crm/2007/CoreTypes")]
     [XmlRoot(Namespace = MetadataService.Ns, IsNullable = false)]
     public class CrmAuthenticationToken : SoapHeader
     {
