@@ -1,7 +1,7 @@
-using Microsoft.Win32;
-
 namespace FoundationProducts
 {
+    using Microsoft.Win32;
+
     /// <summary>
     /// FenlaVio's Toolbox (GetNodeValue and the rest), with what the wizard adds to it.
     /// </summary>

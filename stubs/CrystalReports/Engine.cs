@@ -44,7 +44,7 @@ namespace CrystalDecisions.CrystalReports.Engine
 
         public ReportDefinition ReportDefinition => new ReportDefinition(subreports);
 
-        public bool IsLoaded { get; private set; }
+        private bool IsLoaded { get; set; }
 
         public void Load(string filename)
         {

@@ -42,7 +42,6 @@ namespace CrystalDecisions.Shared
     {
         public object Value { get; set; }
         public override bool IsRange => false;
-        public override string ToString() => Convert.ToString(Value);
     }
 
     public class ParameterRangeValue : ParameterValue
@@ -50,7 +49,6 @@ namespace CrystalDecisions.Shared
         public object StartValue { get; set; }
         public object EndValue { get; set; }
         public override bool IsRange => true;
-        public override string ToString() => StartValue + " to " + EndValue;
     }
 
     public class ParameterValues : IEnumerable
@@ -99,7 +97,6 @@ namespace CrystalDecisions.Shared
         string DatabaseName { get; }
         string UserID { get; }
         string Password { get; }
-        bool IntegratedSecurity { get; }
         void SetConnection(string server, string database, string user, string password);
         void SetConnection(string server, string database, bool useIntegratedSecurity);
         void SetLogon(string user, string password);

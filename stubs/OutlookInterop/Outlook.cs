@@ -12,15 +12,15 @@ namespace Microsoft.Office.Interop.Outlook
 {
     public enum OlItemType { olMailItem = 0 }
 
-    public enum OlMailRecipientType { olOriginator = 0, olTo = 1, olCC = 2, olBCC = 3 }
+    public enum OlMailRecipientType { olTo = 1, olCC = 2, olBCC = 3 }
 
-    public enum OlBodyFormat { olFormatUnspecified = 0, olFormatPlain = 1, olFormatHTML = 2 }
+    public enum OlBodyFormat { olFormatPlain = 1, olFormatHTML = 2 }
 
     public enum OlImportance { olImportanceLow = 0, olImportanceNormal = 1, olImportanceHigh = 2 }
 
     public enum OlAttachmentType { olByValue = 1 }
 
-    public enum OlInspectorClose { olSave = 0, olDiscard = 1 }
+    public enum OlInspectorClose { olSave = 0 }
 
     public class Application
     {
@@ -31,7 +31,7 @@ namespace Microsoft.Office.Interop.Outlook
     {
         internal Recipient(string address) { Address = address; }
 
-        public string Address { get; }
+        internal string Address { get; }
 
         public int Type { get; set; } = (int)OlMailRecipientType.olTo;
     }
@@ -57,9 +57,9 @@ namespace Microsoft.Office.Interop.Outlook
             Position = position;
         }
 
-        public string Source { get; }
-        public string DisplayName { get; }
-        public int Position { get; }
+        internal string Source { get; }
+        internal string DisplayName { get; }
+        internal int Position { get; }
     }
 
     public class Attachments

@@ -100,13 +100,14 @@ namespace BelroLor.Tests
             Run(Batch("Connections",
                 Crystal(ExportTo(InDir("named.doc")), new XElement("ServerName", "GPSQL"), new XElement("CompanyDatabaseName", "TWO"),
                     new XElement("UserName", "rptuser"), new XElement("Password", password)),
-                Crystal(ExportTo(InDir("integrated.doc")), new XElement("ServerName", "GPSQL"))));
+                Report(new XElement("Type", "Crystal"), new XElement("FileName", WriteRpt("Trusted.rpt", "<CrystalReport><Connection Server='OLDSQL' Database='TEST' /></CrystalReport>")),
+                    ExportTo(InDir("integrated.doc")), new XElement("ServerName", "GPSQL"))));
 
             var named = File.ReadAllLines(InDir("named.doc"));
             Assert.Contains("Connection: server=GPSQL, database=TWO, user=rptuser, password=set", named);
             Assert.Contains("Subreport Aging Connection: server=GPSQL, database=TWO, user=rptuser, password=set", named);
             var integrated = File.ReadAllLines(InDir("integrated.doc"));
-            Assert.Contains("Connection: server=GPSQL, database=TEST, user=olduser, password=set", integrated);
+            Assert.Contains("Connection: server=GPSQL, database=TEST, integrated security", integrated);
         }
 
         [Fact]

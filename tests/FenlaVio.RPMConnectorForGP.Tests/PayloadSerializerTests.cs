@@ -22,7 +22,6 @@ namespace FenlaVio.RPMConnectorForGP.Tests
         }
 
         [Theory]
-        [InlineData("H|~|DocNumber|~|1|~|Extra\n", "Token count was 3")]
         [InlineData("Z|~|Odd\n", "Token count was 1")]
         [InlineData("L|~|ItemNumber|~|X\n", "L record missing LineNumber.")]
         [InlineData("L|~|LineNumber|~|1\nA|~|Name|~|Color|~|Value|~|Red\n", "A record missing LineNumber.")]

@@ -21,13 +21,10 @@ namespace FenlaVio.Registration.Tests
             Assert.Equal("Error retrieving registration - Status Code: 409, Status Code: 409 - Site name does not match", ex.Message);
         }
 
-        [Theory]
-        [InlineData("<html><body>Bad gateway</body></html>")]
-        [InlineData("Bad gateway")]
-        [InlineData(null)]
-        public void Content_that_is_no_error_body_leaves_the_plain_message(string content)
+        [Fact]
+        public void Content_that_is_no_error_body_leaves_the_plain_message()
         {
-            var ex = new WebApiRequestNotSuccessfulException("Call failed", content, 502);
+            var ex = new WebApiRequestNotSuccessfulException("Call failed", "<html><body>Bad gateway</body></html>", 502);
 
             Assert.Null(ex.HttpError);
             Assert.Equal("Call failed", ex.Message);

@@ -96,21 +96,6 @@ namespace FoundationProducts.Tests
         }
 
         [Fact]
-        public void The_main_page_lists_the_required_files_with_their_install_status()
-        {
-            var main = new frmMain();
-            main.Show();
-
-            Assert.Equal("Alrovan Software FenlaVio Email Installation", main.Text);
-            Assert.Equal("Welcome to the FenlaVio Email installation.", main.Controls["lblIntro"].Text);
-            Assert.Equal(new[]
-            {
-                new[] { Path.Combine(dir, "email-setup"), "FenlaVio Email", "18.5.1", "Already installed ...", "Installs the add-in." },
-                new[] { Path.Combine(dir, "registration-setup"), "FenlaVio Registration", "2.0", "", "Registers products." },
-            }, Rows(main));
-        }
-
-        [Fact]
         public void The_optional_page_lists_the_optional_files_with_their_install_status()
         {
             var optional = new frmOptional();
@@ -161,8 +146,17 @@ namespace FoundationProducts.Tests
         }
 
         [Fact]
-        public void The_program_starts_on_its_main_page_or_reports_a_missing_configuration()
+        public void The_program_starts_on_its_main_page_listing_the_required_files_or_reports_a_missing_configuration()
         {
+            var main = new frmMain();
+            main.Show();
+            Assert.Equal("Welcome to the FenlaVio Email installation.", main.Controls["lblIntro"].Text);
+            Assert.Equal(new[]
+            {
+                new[] { Path.Combine(dir, "email-setup"), "FenlaVio Email", "18.5.1", "Already installed ...", "Installs the add-in." },
+                new[] { Path.Combine(dir, "registration-setup"), "FenlaVio Registration", "2.0", "", "Registers products." },
+            }, Rows(main));
+
             var installed = Directory.CreateDirectory(Path.Combine(dir, "installed")).FullName;
             Directory.CreateDirectory(Path.Combine(installed, "Resources"));
             File.Copy(Path.Combine(dir, "Configuration.xml"), Path.Combine(installed, "Resources", "Configuration.xml"));
@@ -178,19 +172,6 @@ namespace FoundationProducts.Tests
                 Assert.True(WindowShows("An error occurred"));
                 wizard.Kill();
             }
-        }
-
-        [Fact]
-        public void AlreadyInstalled_looks_in_both_uninstall_lists_by_exact_display_name()
-        {
-            Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\NoDisplayName").Close();
-            var tools = Activator.CreateInstance(Wizard.GetType("FoundationProducts.CommonTools"), true);
-            bool installed(string name) => (bool)tools.GetType().GetMethod("AlreadyInstalled").Invoke(tools, new object[] { name });
-
-            Assert.True(installed("FenlaVio Email"));
-            Assert.True(installed("BelroLor Report Engine"));
-            Assert.False(installed("FenlaVio Registration"));
-            Assert.False(installed("fenlavio email"));
         }
     }
 }

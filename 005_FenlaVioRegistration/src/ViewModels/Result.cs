@@ -3,16 +3,15 @@ namespace FenlaVio.Registration.ViewModels
     using System;
 
     /// <summary>
-    /// The outcome of an operation: its value, and on failure the message and the exception.
+    /// The outcome of an operation: its value, and on failure the message.
     /// </summary>
     public class Result<T>
     {
-        private Result(bool success, T value, string message, Exception exception)
+        private Result(bool success, T value, string message)
         {
             Success = success;
             Value = value;
             Message = message;
-            Exception = exception;
         }
 
         public bool Success { get; }
@@ -21,12 +20,10 @@ namespace FenlaVio.Registration.ViewModels
 
         public string Message { get; }
 
-        public Exception Exception { get; }
+        public static Result<T> Succeeded(T value) => new Result<T>(true, value, null);
 
-        public static Result<T> Succeeded(T value) => new Result<T>(true, value, null, null);
+        public static Result<T> Failed(string message, T value) => new Result<T>(false, value, message);
 
-        public static Result<T> Failed(string message, T value) => new Result<T>(false, value, message, null);
-
-        public static Result<T> Failed(Exception exception, T value) => new Result<T>(false, value, exception.Message, exception);
+        public static Result<T> Failed(Exception exception, T value) => new Result<T>(false, value, exception.Message);
     }
 }

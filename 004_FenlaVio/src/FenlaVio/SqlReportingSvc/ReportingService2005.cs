@@ -79,16 +79,10 @@ namespace FenlaVio.SqlReportingSvc
     [XmlType(Namespace = ReportingService2005.Ns)]
     public class ParameterValue
     {
-        public string Name;
-        public string Value;
-        public string Label;
     }
 
     [XmlType(Namespace = ReportingService2005.Ns)]
     public class DataSourceCredentials
     {
-        public string DataSourceName;
-        public string UserName;
-        public string Password;
     }
 }
