@@ -47,20 +47,7 @@ namespace CrmServerStub
         public static HttpListener Start(int port, string dataFile = null)
         {
             var server = new Program(dataFile);
-            var listener = new HttpListener();
-            listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
-            listener.Start();
-            new Thread(() =>
-            {
-                while (listener.IsListening)
-                {
-                    HttpListenerContext context;
-                    try { context = listener.GetContext(); }
-                    catch (Exception) { return; }
-                    ThreadPool.QueueUserWorkItem(_ => server.Handle(context));
-                }
-            }) { IsBackground = true }.Start();
-            return listener;
+            return StandInListener.Start(port, server.Handle);
         }
 
         private sealed class Fault : Exception

@@ -28,20 +28,7 @@ namespace PricingServiceStub
 
         public static HttpListener Start(int port)
         {
-            var listener = new HttpListener();
-            listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
-            listener.Start();
-            new Thread(() =>
-            {
-                while (listener.IsListening)
-                {
-                    HttpListenerContext context;
-                    try { context = listener.GetContext(); }
-                    catch (Exception) { return; }
-                    ThreadPool.QueueUserWorkItem(_ => Handle(context));
-                }
-            }) { IsBackground = true }.Start();
-            return listener;
+            return StandInListener.Start(port, Handle);
         }
 
         private static void Handle(HttpListenerContext context)

@@ -37,20 +37,7 @@ namespace ReportServerStub
         public static HttpListener Start(int port, string catalogFolder = null)
         {
             var catalog = Path.GetFullPath(catalogFolder ?? Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "catalog"));
-            var listener = new HttpListener();
-            listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
-            listener.Start();
-            new Thread(() =>
-            {
-                while (listener.IsListening)
-                {
-                    HttpListenerContext context;
-                    try { context = listener.GetContext(); }
-                    catch (Exception) { return; }
-                    ThreadPool.QueueUserWorkItem(_ => Handle(context, catalog));
-                }
-            }) { IsBackground = true }.Start();
-            return listener;
+            return StandInListener.Start(port, context => Handle(context, catalog));
         }
 
         private static void Handle(HttpListenerContext context, string catalog)
