@@ -26,12 +26,9 @@ namespace BelroLor
 
 			//Append length of original data to encrypted data
 
-			strData = string.Format("{0,5:00000}" + strData, strData.Length);
+			strData = string.Format("{0,5:00000}", strData.Length) + strData;
 
-			byte[] byData = new byte[strData.Length];
-
-			ASCIIEncoding AE = new ASCIIEncoding();
-			AE.GetBytes(strData, 0, strData.Length, byData, 0);
+			byte[] byData = Encoding.UTF8.GetBytes(strData);
 
 			//DES Encryption algo 
 			DESCryptoServiceProvider EDesCP = new DESCryptoServiceProvider();
@@ -55,7 +52,7 @@ namespace BelroLor
 
 			return (Convert.ToBase64String(outStr.GetBuffer(), 0, (int)outStr.Length));
 		}
-		//Functions to decrypt a string: inputs a base64 string, returns ASCII string
+		//Functions to decrypt a string: inputs a base64 string, returns the UTF-8 string
 		public string DecryptData(string strData)
 		{
 			string LicenseKey = "LICENSE_KEY_PLACEHOLDER";//change here for every new client
@@ -83,9 +80,7 @@ namespace BelroLor
 				DES.Write(byKey, 0, byKey.Length);
 				DES.FlushFinalBlock();
 
-				ASCIIEncoding AE = new ASCIIEncoding();
-
-				strData = AE.GetString(outStr.GetBuffer(), 0, (int)outStr.Length);
+				strData = Encoding.UTF8.GetString(outStr.GetBuffer(), 0, (int)outStr.Length);
 
 				string strLen = strData.Substring(0, 5);
 				int iLen = Convert.ToInt32(strLen);

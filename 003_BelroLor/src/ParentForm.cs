@@ -251,18 +251,21 @@ namespace BelroLor
 
 			// When PDFs are combined, per-report protection is skipped in ProcessReport, so
 			// protecting the combined file is left to the combiner.
+			string combineError = "";
 			if (tools.GetNodeValue(reportBatchNode, "CombinePdfFiles", "") == "True")
 			{
 				PdfFileCombiner combiner = new PdfFileCombiner();
 				combiner.ReportBatchNode = reportBatchNode;
 				combiner.Combine();
+				combineError = combiner.Error;
 			}
 
 			DetailForm detailForm = new DetailForm();
 			detailForm.Name = batchName;
 			detailForm.UpdateName(batchDisplayName);
 			string results = "";
-			// E-mail is only attempted when every report in the batch succeeded.
+			// E-mail is only attempted when every report in the batch succeeded, and so did any
+			// combining of its PDF files.
 			if (numberOfErrors != 0)
 			{
 				FlagBatchAsError(batchName);
@@ -275,6 +278,12 @@ namespace BelroLor
 					results = numberOfErrors.ToString() + " reports ";
 				}
                 results = results + "could not be processed.\n\nPlease refer to the individual report results for details.";
+			}
+			else if (combineError != "")
+			{
+				// The PDF files were not combined or protected, so they are not mailed either.
+				FlagBatchAsError(batchName);
+				results = "Batch could not be processed.\n\n" + combineError;
 			}
 			else
 			{
@@ -475,6 +484,12 @@ namespace BelroLor
 				PdfFileProtector protector = new PdfFileProtector();
 				protector.ReportNode = reportNode;
 				protector.Protect();
+				// An exported file left unprotected fails the report, so it is not mailed.
+				if (error == "" && protector.Error != "")
+				{
+					error = protector.Error;
+					detailForm.UpdateResults("", "Unable to protect the exported file.\n\n" + error);
+				}
 			}
 
 			// The batch node must already be in the tree, because AddReportToTree looks it up by
@@ -931,7 +946,7 @@ namespace BelroLor
 			}
 			catch (Exception exc)
 			{
-				string errmsg = exc.ToString();
+				saveError = exc.ToString();
 			}
 		}
 		#region Windows Form Designer generated code

@@ -101,13 +101,15 @@ namespace BelroLor.Tests
                 Crystal(ExportTo(InDir("named.doc")), new XElement("ServerName", "GPSQL"), new XElement("CompanyDatabaseName", "TWO"),
                     new XElement("UserName", "rptuser"), new XElement("Password", password)),
                 Report(new XElement("Type", "Crystal"), new XElement("FileName", WriteRpt("Trusted.rpt", "<CrystalReport><Connection Server='OLDSQL' Database='TEST' /></CrystalReport>")),
-                    ExportTo(InDir("integrated.doc")), new XElement("ServerName", "GPSQL"))));
+                    ExportTo(InDir("integrated.doc")), new XElement("ServerName", "GPSQL")),
+                Report(new XElement("Type", "Crystal"), new XElement("FileName", InDir("Trusted.rpt")), ExportTo(InDir("logon.doc")), new XElement("UserName", "gpuser"))));
 
             var named = File.ReadAllLines(InDir("named.doc"));
             Assert.Contains("Connection: server=GPSQL, database=TWO, user=rptuser, password=set", named);
             Assert.Contains("Subreport Aging Connection: server=GPSQL, database=TWO, user=rptuser, password=set", named);
             var integrated = File.ReadAllLines(InDir("integrated.doc"));
             Assert.Contains("Connection: server=GPSQL, database=TEST, integrated security", integrated);
+            Assert.Contains("Connection: server=OLDSQL, database=TEST, user=gpuser, password=", File.ReadAllLines(InDir("logon.doc")));
         }
 
         [Fact]
@@ -157,10 +159,11 @@ namespace BelroLor.Tests
         [Fact]
         public void Each_exported_pdf_gets_its_own_protection()
         {
-            Run(Batch("Protect",
+            var form = Run(Batch("Protect",
                 Crystal(ExportTo(InDir("strong.pdf")), Protection("128 bit", new XElement("PermitPrint", "False"), new XElement("PermitExtractContent", "False"))),
                 Crystal(ExportTo(InDir("weak.pdf")), Protection("40 bit")),
-                Crystal(ExportTo(InDir("open.pdf")))));
+                Crystal(ExportTo(InDir("open.pdf"))),
+                Crystal(ExportTo(InDir("plain-password.pdf")), new XElement("PdfFileProtectionOptions", new XElement("UserPassword", "reader")))));
 
             Assert.Contains("Incorrect password", PdfInfo(InDir("strong.pdf"), "wrong"));
             var strong = PdfInfo(InDir("strong.pdf"), "reader");
@@ -169,6 +172,10 @@ namespace BelroLor.Tests
             Assert.Matches(@"/V 2\s+/Length 128\s+/R 3", File.ReadAllText(InDir("strong.pdf")));
             Assert.Matches(@"/V 1\s+/Length 40\s+/R 2", File.ReadAllText(InDir("weak.pdf")));
             Assert.Contains("Encrypted:       no", PdfInfo(InDir("open.pdf"), ""));
+            // A password that does not decrypt leaves the file unprotected and fails the report.
+            Assert.StartsWith("Unable to protect the exported file.\n\nThe user password could not be decrypted.", Results(form, "Report4"));
+            Assert.Contains("Encrypted:       no", PdfInfo(InDir("plain-password.pdf"), ""));
+            Assert.StartsWith("1 report could not be processed.", Results(form, "Batch1"));
         }
 
         [Fact]
@@ -180,8 +187,15 @@ namespace BelroLor.Tests
                 Crystal(ExportTo(InDir("notes.doc"))),
                 Crystal(ExportTo(InDir("third.pdf"))));
             batch.Add(new XElement("CombinePdfFiles", "True"));
+            // The failing report's old file is first.pdf, protected above, which cannot be opened to be combined.
+            var unreadable = Batch("Unreadable", Crystal(ExportTo(InDir("a.pdf"))), Crystal(ExportTo(InDir("b.pdf"))),
+                Crystal(ExportTo(InDir("first.pdf")), new XElement("Parameters", Parameter("Region", "East"))));
+            unreadable.Add(new XElement("CombinePdfFiles", "True"));
+            var badPassword = Batch("Bad password", Crystal(ExportTo(InDir("c.pdf")), new XElement("PdfFileProtectionOptions", new XElement("UserPassword", "reader"))),
+                Crystal(ExportTo(InDir("d.pdf"))));
+            badPassword.Add(new XElement("CombinePdfFiles", "True"));
 
-            var form = Run(batch);
+            var form = Run(batch, unreadable, badPassword);
 
             Assert.Equal("Batch was processed successfully.", Results(form, "Batch1"));
             Assert.False(File.Exists(InDir("second.pdf")));
@@ -192,6 +206,10 @@ namespace BelroLor.Tests
             var text = PdfText(InDir("first.pdf"), "reader");
             Assert.Contains("Page: 1", text);
             Assert.Contains("Page: 3", text);
+            Assert.True(File.Exists(InDir("b.pdf")));
+            Assert.Equal(1, PdfReader.Open(InDir("a.pdf"), PdfDocumentOpenMode.Import).PageCount);
+            Assert.StartsWith("Batch could not be processed.\n\nThe user password could not be decrypted.", Results(form, "Batch3"));
+            Assert.Contains("Pages:           2", PdfInfo(InDir("c.pdf"), ""));
         }
     }
 }

@@ -91,6 +91,7 @@ namespace FenlaVio.Tests
             Assert.Equal("pa$$ word", new BelroLor.Cryptography().DecryptData(encrypted));
             var longPassword = new string('x', 60);
             Assert.Equal(longPassword, new BelroLor.Cryptography().DecryptData(toolbox.Encrypt(longPassword)));
+            Assert.Equal("pa{ss}", new BelroLor.Cryptography().DecryptData(toolbox.Encrypt("pa{ss}")));
             Assert.Equal("1.1.0.0", toolbox.GetVersion());
             Assert.Equal("&quot;A&quot; &amp; &lt;B&gt; &apos;", toolbox.EscapeXmlChars("\"A\" & <B> '"));
         }

@@ -11,8 +11,8 @@ namespace BelroLor.Common
 {
 	/// <summary>
 	/// Merges every existing PDF exported by a batch into the file of the first such report,
-	/// numbers all pages and deletes the other files. Errors are swallowed, so a failed merge gives
-	/// no sign to the caller.
+	/// numbers all pages and deletes the other files once the merged file is saved. A failed merge
+	/// leaves every file in place and is told to the caller through Error.
 	/// </summary>
 	public class PdfFileCombiner
 	{
@@ -35,6 +35,16 @@ namespace BelroLor.Common
 		}
 
 		private System.Xml.XmlNode reportBatchNode=null;
+
+    /// <summary>
+    /// Why the files could not be combined or protected, or empty.
+    /// </summary>
+		public string Error
+		{
+			get{return error;}
+		}
+
+		private string error="";
 
     /// <summary>
     /// Combines the exported pdf files of the batch into the first one.
@@ -102,8 +112,6 @@ namespace BelroLor.Common
             else
             {
               // Add on the other file to this primary file
-              // Delete the other file since we have its contents in the
-              // primary file now.
               PdfDocument inPdf = PdfReader.Open(fileName,PdfDocumentOpenMode.Import);
               for(int pageIndex=0;pageIndex<inPdf.PageCount;pageIndex++)
               {
@@ -111,15 +119,20 @@ namespace BelroLor.Common
                 AddFooter(page,pageNo);
                 pageNo++;
               }
-
-              // time to delete the file now since we have added our contents to the
-              // the resulting file
-              File.Delete(fileName);
             }
           }
 
           // Save the results to the original file
           resultPdf.Save(firstFile);
+
+          // time to delete the other files now since the resulting file holds their contents
+          foreach(string fileName in pdfFiles)
+          {
+            if(fileName != firstFile)
+            {
+              File.Delete(fileName);
+            }
+          }
 
           // security settings weren't carried over from last read
           // read the file settings again to add the security
@@ -133,6 +146,7 @@ namespace BelroLor.Common
               PdfFileProtector protector = new PdfFileProtector();
               protector.ReportNode = reportNode;
               protector.Protect();
+              error = protector.Error;
               break;
             }
           }
@@ -141,9 +155,9 @@ namespace BelroLor.Common
 
         }
 			}
-			catch(Exception)
+			catch(Exception e)
 			{
-        // any errors are eaten here.
+        error = e.ToString();
 			}
 		}
 

@@ -9,7 +9,7 @@ namespace BelroLor.Common
 {
 	/// <summary>
 	/// Encrypts one exported PDF in place using the PdfFileProtectionOptions of its report node.
-	/// All errors are swallowed, so a file left unprotected gives no sign to the caller.
+	/// A file left unprotected is told to the caller through Error.
 	/// </summary>
 	public class PdfFileProtector
 	{
@@ -32,6 +32,16 @@ namespace BelroLor.Common
 		}
 
 		private System.Xml.XmlNode reportNode=null;
+
+    /// <summary>
+    /// Why the file could not be protected, or empty.
+    /// </summary>
+		public string Error
+		{
+			get{return error;}
+		}
+
+		private string error="";
 
     /// <summary>
     /// Applies the protection options to the exported pdf file.
@@ -81,6 +91,12 @@ namespace BelroLor.Common
 				{
           Cryptography crypto = new Cryptography();
 					userPassword = crypto.DecryptData(userPassword);
+          // DecryptData answers a value it cannot decrypt with its error text, which must not become the password.
+          if(userPassword.StartsWith("Error. "))
+          {
+            error = "The user password could not be decrypted. " + userPassword;
+            return;
+          }
 					securitySettings.UserPassword = userPassword;
 				}
 
@@ -89,6 +105,11 @@ namespace BelroLor.Common
 				{
           Cryptography crypto = new Cryptography();
 					ownerPassword = crypto.DecryptData(ownerPassword);
+          if(ownerPassword.StartsWith("Error. "))
+          {
+            error = "The owner password could not be decrypted. " + ownerPassword;
+            return;
+          }
 					securitySettings.OwnerPassword = ownerPassword;
 				}
 
@@ -136,9 +157,9 @@ namespace BelroLor.Common
         // Overwrites the file that was read.
         pdfDoc.Save(fileName);
 			}
-			catch(Exception)
+			catch(Exception e)
 			{
-        // any errors are eaten here.
+        error = e.ToString();
 			}
     }
 

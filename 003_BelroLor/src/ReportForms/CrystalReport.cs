@@ -98,7 +98,7 @@ namespace BelroLor.ReportForms
 
 			// Export and print use the document once, so it is closed and disposed afterwards,
 			// even when they set an error. The viewer path keeps it open because the viewer reads
-			// from it while it is shown.
+			// from it while it is shown; Dispose closes it with the form.
 			bool docClosed=false;
 			string destination = tools.GetNodeValue(reportNode,"Destination","");
 			// Any other destination, including a missing one, shows the report in the viewer.
@@ -120,6 +120,7 @@ namespace BelroLor.ReportForms
       {
         reportDoc.Close();
         reportDoc.Dispose();
+        reportDoc = null;
         // an attempt to ensure memory is freed up - instead of waiting for the garbage collector.
         GC.Collect();
       }
@@ -175,13 +176,14 @@ namespace BelroLor.ReportForms
 				dataSourceConnections = reportDoc.DataSourceConnections;
 
 				// Empty settings are filled from the connection being visited and then keep that
-				// value. The first non-empty database, user and password found are reused for
+				// value. The first non-empty server, database, user and password found are reused for
 				// every later connection and for all subreports. For example, with
 				// CompanyDatabaseName empty and a first connection on database A, every later
 				// connection is pointed at A too.
 				for(int i =0; i < dataSourceConnections.Count; i++)
 				{
           connectionInfo = dataSourceConnections[i];
+          serverName = (serverName == "") ? connectionInfo.ServerName : serverName;
           databaseName = (databaseName == "") ? connectionInfo.DatabaseName : databaseName;
           userName = (userName == "") ? connectionInfo.UserID : userName;
           password = (password == "") ? connectionInfo.Password : password;
@@ -219,6 +221,7 @@ namespace BelroLor.ReportForms
 							for(int i =0; i < dataSourceConnections.Count; i++)
 							{
 								connectionInfo = dataSourceConnections[i];
+                serverName = (serverName == "") ? connectionInfo.ServerName : serverName;
                 databaseName = (databaseName == "") ? connectionInfo.DatabaseName : databaseName;
                 userName = (userName == "") ? connectionInfo.UserID : userName;
                 password = (password == "") ? connectionInfo.Password : password;
@@ -523,8 +526,8 @@ namespace BelroLor.ReportForms
 
 				string outputFolder = Path.GetDirectoryName(fileNameToExportTo);
 
-				// Get the output folder and check to see if it exists
-				if(Directory.Exists(outputFolder)==false)
+				// Get the output folder and check to see if it exists; a bare file name goes to the current folder
+				if(outputFolder!="" && Directory.Exists(outputFolder)==false)
 				{
 					// Only "True" asks first; otherwise a missing folder is created without
 					// asking.
@@ -754,6 +757,12 @@ namespace BelroLor.ReportForms
 				if(components!=null)
 				{
 					components.Dispose();
+				}
+				// The document is still open when it was shown in the viewer or loading stopped at an error.
+				if(reportDoc!=null)
+				{
+					reportDoc.Close();
+					reportDoc.Dispose();
 				}
 			}
 			base.Dispose(disposing);

@@ -199,7 +199,8 @@ namespace BelroLor.ReportForms
                     string parameterName = tools.GetNodeValue(parameterNode, "Name", "");
                     ReportParameter reportParameter = new ReportParameter(parameterName);
 
-                    XmlNode parameterValuesNode = parameterNode.SelectSingleNode("ParameterValues");
+                    // A missing ParameterValues node counts as an empty one.
+                    XmlNode parameterValuesNode = parameterNode.SelectSingleNode("ParameterValues") ?? parameterNode.OwnerDocument.CreateElement("ParameterValues");
                     // Each child element of ParameterValues becomes one value, in document order.
                     // The element names are not read, and a node with no children gives a
                     // parameter with no values.
@@ -252,8 +253,8 @@ namespace BelroLor.ReportForms
                         string directoryPath = Path.GetDirectoryName(fileNamePath);
                         // A missing folder is created without asking unless PromptToCreateFolder
                         // is exactly "True". Declining at the prompt cancels the export with an
-                        // error.
-                        if (!Directory.Exists(directoryPath))
+                        // error. A bare file name goes to the current folder.
+                        if (directoryPath != "" && !Directory.Exists(directoryPath))
                         {
                             string value = tools.GetNodeValue(exportOptionsNode, "PromptToCreateFolder", "");
                             if (value == "True")
