@@ -59,7 +59,11 @@ namespace FoundationProducts
         {
             // Column 0 is the hidden Filename column, so the file opened is the one named there,
             // not the visible label. This handler fires for clicked content in any column of the
-            // row, not only the link.
+            // row, not only the link, and for a column header (row -1), which names no file.
+            if (e.RowIndex < 0)
+            {
+                return;
+            }
             string fileName = this.dGridFiles.Rows[e.RowIndex].Cells[0].Value.ToString();
             Process.Start(fileName);
         }

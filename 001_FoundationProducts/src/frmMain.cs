@@ -34,7 +34,11 @@ namespace FoundationProducts
 
         private void dGridFiles_CellContentClick(object sender, DataGridViewCellEventArgs e)
         {
-            // Column 0 is the hidden Filename column.
+            // Column 0 is the hidden Filename column. A column header (row -1) names no file.
+            if (e.RowIndex < 0)
+            {
+                return;
+            }
             Process.Start(this.dGridFiles.Rows[e.RowIndex].Cells[0].Value.ToString());
         }
 

@@ -56,6 +56,9 @@ namespace FoundationProducts.Tests
 
         private static DataGridView Grid(Form page) => (DataGridView)page.Controls["dGridFiles"];
 
+        private static void ClickFile(Form page, int row) =>
+            page.GetType().GetMethod("dGridFiles_CellContentClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(page, new object[] { Grid(page), new DataGridViewCellEventArgs(1, row) });
+
         private static string[][] Rows(Form page) =>
             Grid(page).Rows.Cast<DataGridViewRow>().Select(r => r.Cells.Cast<DataGridViewCell>().Select(c => (string)c.Value).Concat(new[] { r.Cells[1].ToolTipText }).ToArray()).ToArray();
 
@@ -117,14 +120,17 @@ namespace FoundationProducts.Tests
             Installer("guide");
             var main = new frmMain();
             main.Show();
-            typeof(frmMain).GetMethod("dGridFiles_CellContentClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(main, new object[] { Grid(main), new DataGridViewCellEventArgs(1, 1) });
+            ClickFile(main, 1);
+            // A click on the File column header comes with row -1 and opens nothing.
+            ClickFile(main, -1);
 
             ((Button)main.Controls["btnOptionalItems"]).PerformClick();
 
             Assert.False(main.Visible);
             var optional = Application.OpenForms.OfType<frmOptional>().Single();
             Assert.True(optional.Visible);
-            typeof(frmOptional).GetMethod("dGridFiles_CellContentClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(optional, new object[] { Grid(optional), new DataGridViewCellEventArgs(1, 1) });
+            ClickFile(optional, 1);
+            ClickFile(optional, -1);
             Assert.Equal(new[] { "guide", "registration-setup" }, Opened(2).OrderBy(f => f));
 
             ((Button)optional.Controls["panel1"].Controls["btnRequiredItems"]).PerformClick();
