@@ -4,6 +4,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Web.Script.Serialization;
 
 
@@ -509,16 +510,14 @@ namespace FenlaVio.RPMConnectorForGP
         }
 
         /// <summary>
-        /// Replacements run in the reverse order of EscapePayloadValue.
+        /// Reverses EscapePayloadValue in one left-to-right pass, so the backslash of an escaped
+        /// backslash never starts another escape.
         /// </summary>
         private static string UnescapePayloadValue(string value)
         {
             if (value == null) return "";
-            return value
-                .Replace("\\u001F", Sep)
-                .Replace("\\r", "\r")
-                .Replace("\\n", "\n")
-                .Replace("\\\\", "\\");
+            return Regex.Replace(value, @"\\(\\|r|n|u001F)", m =>
+                m.Groups[1].Value == "r" ? "\r" : m.Groups[1].Value == "n" ? "\n" : m.Groups[1].Value == "u001F" ? Sep : "\\");
         }
     }
 }

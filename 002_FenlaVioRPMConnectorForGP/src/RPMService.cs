@@ -35,8 +35,8 @@ namespace FenlaVio.RPMConnectorForGP
         public static PricingDiagnosticsResult GetPricingDiagnosticsService(string companyID, string webServceURL, int diagnosticID)
         {
 
-            // The process-wide protocol setting is saved so that it can be restored afterwards. It
-            // is restored only on success, because there is no finally block here.
+            // The process-wide protocol setting is saved so that it can be restored afterwards,
+            // also when the call throws.
             System.Net.SecurityProtocolType initial = ServicePointManager.SecurityProtocol;
 
             if (ServicePointManager.SecurityProtocol != SecurityProtocolType.SystemDefault)
@@ -44,30 +44,35 @@ namespace FenlaVio.RPMConnectorForGP
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
             }
 
-            string url = webServceURL + $"/api/RPMPricingDiagnostics?Filter_ID={diagnosticID}";
+            try
+            {
+                string url = webServceURL + $"/api/RPMPricingDiagnostics?Filter_ID={diagnosticID}";
 
-            var request = new HttpClient();
+                using var request = new HttpClient();
 
-            request.DefaultRequestHeaders.Remove("CompanyID");
-            request.DefaultRequestHeaders.Add("CompanyID", companyID);
+                request.DefaultRequestHeaders.Remove("CompanyID");
+                request.DefaultRequestHeaders.Add("CompanyID", companyID);
 
-            var methodResponse = request.GetAsync(url).GetAwaiter().GetResult();
-            var responseBodyAsText = methodResponse.Content.ReadAsStringAsync().GetAwaiter().GetResult().ToString();
+                using var methodResponse = request.GetAsync(url).GetAwaiter().GetResult();
+                var responseBodyAsText = methodResponse.Content.ReadAsStringAsync().GetAwaiter().GetResult().ToString();
 
-            // The body is read before the status check, but an error body is not used in the
-            // exception.
-            methodResponse.EnsureSuccessStatusCode();
+                // The body is read before the status check, but an error body is not used in the
+                // exception.
+                methodResponse.EnsureSuccessStatusCode();
 
-            // Literal \n escapes in the JSON text are replaced with "||||", so multi-line fields
-            // come back with that marker in place of newlines.
-            var responseBodyAsText2 = responseBodyAsText.Replace("\\n", "||||");
-            PricingDiagnosticsResult diagnosticsResult = new PricingDiagnosticsResult();
-            JavaScriptSerializer _js = new JavaScriptSerializer();
-            List<PricingDiagnosticsResult> diagnosticsResults = _js.Deserialize<List<PricingDiagnosticsResult>>(responseBodyAsText2);
+                // Literal \n escapes in the JSON text are replaced with "||||", so multi-line fields
+                // come back with that marker in place of newlines.
+                var responseBodyAsText2 = responseBodyAsText.Replace("\\n", "||||");
+                PricingDiagnosticsResult diagnosticsResult = new PricingDiagnosticsResult();
+                JavaScriptSerializer _js = new JavaScriptSerializer();
+                List<PricingDiagnosticsResult> diagnosticsResults = _js.Deserialize<List<PricingDiagnosticsResult>>(responseBodyAsText2);
 
-            ServicePointManager.SecurityProtocol = initial;
-
-            return diagnosticsResults[0];
+                return diagnosticsResults[0];
+            }
+            finally
+            {
+                ServicePointManager.SecurityProtocol = initial;
+            }
         }
 
         /// <summary>
@@ -114,7 +119,7 @@ namespace FenlaVio.RPMConnectorForGP
 
                         method = httpClient
                             .SendAsync(req, HttpCompletionOption.ResponseHeadersRead)
-                            .Result;
+                            .GetAwaiter().GetResult();
                     }
                     catch (TaskCanceledException ex)
                     {
@@ -198,7 +203,7 @@ namespace FenlaVio.RPMConnectorForGP
                         var req = new HttpRequestMessage(HttpMethod.Post, url) { Content = content };
                         method = httpClient
                             .SendAsync(req, HttpCompletionOption.ResponseHeadersRead)
-                            .Result;
+                            .GetAwaiter().GetResult();
                     }
                     catch (TaskCanceledException ex)
                     {

@@ -60,22 +60,20 @@ namespace FenlaVio.RPMConnectorForGP
 
         public static HttpResponseMessage GetSync(string companyID, string requestURL)
         {
-            // The header is set on the shared client's default headers, so concurrent calls with
-            // different company IDs can send each other's ID.
-            Current._httpClient.DefaultRequestHeaders.Remove("CompanyID");
-            Current._httpClient.DefaultRequestHeaders.Add("CompanyID", companyID);
+            // The header goes on this request alone, not on the shared client's default headers, so
+            // concurrent calls with different company IDs each send their own.
+            HttpRequestMessage httpRequestMessage = new HttpRequestMessage(HttpMethod.Get, requestURL);
+            httpRequestMessage.Headers.Add("CompanyID", companyID);
 
-            return Current._httpClient.GetAsync(requestURL).GetAwaiter().GetResult();
+            return Current._httpClient.SendAsync(httpRequestMessage).GetAwaiter().GetResult();
         }
 
         public static HttpResponseMessage PostSync(string companyID, string requestURL, string requestContent)
         {
-            Current._httpClient.DefaultRequestHeaders.Remove("CompanyID");
-            Current._httpClient.DefaultRequestHeaders.Add("CompanyID", companyID);
-
             HttpRequestMessage httpRequestMessage = new HttpRequestMessage();
             httpRequestMessage.Method = HttpMethod.Post;
             httpRequestMessage.RequestUri = new Uri(requestURL);
+            httpRequestMessage.Headers.Add("CompanyID", companyID);
             // The body is sent as XML, unlike the JSON content type used in RPMService.
             httpRequestMessage.Content = new StringContent(requestContent, Encoding.UTF8, "application/xml");
 

@@ -77,16 +77,16 @@ namespace FenlaVio.RPMConnectorForGP.Tests
         [Fact]
         public void Escaped_values_survive_payload_to_json_to_results()
         {
-            var doc = Build(@"L|~|LineNumber|~|1|~|Note|~|a\nb\\c\u001Fd" + "\n");
+            var doc = Build(@"L|~|LineNumber|~|1|~|Note|~|a\nb\\nc\u001Fd" + "\n");
             var note = (string)((Dictionary<string, object>)((object[])doc["Lines"])[0])["Note"];
-            Assert.Equal("a\nb\\c|~|d", note);
+            Assert.Equal("a\nb\\nc|~|d", note);
 
             var json = Path.Combine(_dir, "results.json");
             var txt = Path.Combine(_dir, "results.txt");
             File.WriteAllText(json, new JavaScriptSerializer().Serialize(new { Document = new { Lines = new[] { new { LineNumber = "1", Note = note } } } }));
             PayloadSerializer.WriteSidecarTxtFromJsonResponse(json, txt);
 
-            Assert.Equal(@"L|~|LineNumber|~|1|~|Note|~|a\nb\\c\u001Fd", File.ReadAllLines(txt)[1]);
+            Assert.Equal(@"L|~|LineNumber|~|1|~|Note|~|a\nb\\nc\u001Fd", File.ReadAllLines(txt)[1]);
         }
 
         [Fact]
