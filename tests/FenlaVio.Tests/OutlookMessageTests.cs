@@ -62,7 +62,7 @@ namespace FenlaVio.Tests
         {
             var report = WriteFile("Sales.pdf", "%PDF-1.4");
             var message = Message(
-                "<ToRecipients><Recipient>ann@contoso.example</Recipient><Recipient>bob@contoso.example</Recipient></ToRecipients>" +
+                "<ToRecipients><Recipient>ann@contoso.example</Recipient><Recipient>bob@contoso.example</Recipient><Recipient>Al</Recipient></ToRecipients>" +
                 "<CcRecipients><Recipient>cc@contoso.example</Recipient></CcRecipients><BccRecipients><Recipient>audit@fabrikam.example</Recipient></BccRecipients>" +
                 "<SendReadNotification>True</SendReadNotification><SendOnBehalfOfName>Accounts Receivable</SendOnBehalfOfName>" +
                 "<Subject>Monthly sales</Subject><Body>&lt;b&gt;Attached&lt;/b&gt;</Body><Importance>High</Importance>",
@@ -72,7 +72,7 @@ namespace FenlaVio.Tests
 
             Assert.Equal("", message.Error);
             var mail = Stored("Sent");
-            Assert.Equal(new[] { "ann@contoso.example", "bob@contoso.example" }, mail.Elements("To").Select(e => e.Value));
+            Assert.Equal(new[] { "ann@contoso.example", "bob@contoso.example", "Al" }, mail.Elements("To").Select(e => e.Value));
             Assert.Equal("cc@contoso.example", (string)mail.Element("CC"));
             Assert.Equal("audit@fabrikam.example", (string)mail.Element("BCC"));
             Assert.Equal("Accounts Receivable", (string)mail.Element("SentOnBehalfOfName"));

@@ -37,8 +37,9 @@ namespace FenlaVio.Tests
                 Assert.Equal(new[] { "Company Overview", "Finance/Trial Balance", "Sales/Customer List", "Sales/Monthly Sales" },
                     reports.SelectNodes("/Reports/Report/FileName").Cast<XmlNode>().Select(n => n.InnerText));
                 var region = reports.SelectSingleNode("//Report[FileName='Sales/Monthly Sales']/Parameters/Parameter[Name='Region']");
-                Assert.Equal("<Name>Region</Name><Prompt>Sales region</Prompt><IsRequired>True</IsRequired><IsMultiValue>True</IsMultiValue><DataType>String</DataType>" +
+                Assert.Equal("<Name>Region</Name><Prompt>Sales region</Prompt><IsRequired>False</IsRequired><IsMultiValue>True</IsMultiValue><DataType>String</DataType>" +
                              "<ParameterValues><DiscreteValue>East</DiscreteValue><DiscreteValue>West</DiscreteValue></ParameterValues>", region.InnerXml);
+                Assert.Equal("True", reports.SelectSingleNode("//Parameter[Name='Year']/IsRequired").InnerText);
                 Assert.Equal("Customer class &amp; type", reports.SelectSingleNode("//Parameter[Name='Class']/Prompt").InnerXml);
                 Assert.Equal("", toolbox.Error);
             }

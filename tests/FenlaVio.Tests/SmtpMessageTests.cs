@@ -53,6 +53,7 @@ namespace FenlaVio.Tests
             Assert.Contains("<b>Attached</b>", mail);
             Assert.Contains("filename=Sales.pdf", mail);
             Assert.DoesNotContain("missing.pdf", mail);
+            using (new FileStream(report, FileMode.Open, FileAccess.ReadWrite, FileShare.None)) { }
         }
 
         [Fact]

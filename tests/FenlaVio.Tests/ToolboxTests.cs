@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Linq;
 using System.Net;
 using System.Xml;
@@ -16,9 +17,20 @@ namespace FenlaVio.Tests
             return doc;
         }
 
+        private static void Lpadmin(string arguments) => Process.Start(new ProcessStartInfo("lpadmin", arguments) { UseShellExecute = false, RedirectStandardError = true }).WaitForExit();
+
         [Fact]
         public void Printer_queries_report_the_cups_pdf_printer()
         {
+            Lpadmin("-p \"Sales&Ops\" -E -v cups-pdf:/ -m lsb/usr/cups-pdf/CUPS-PDF_opt.ppd");
+            try
+            {
+                Assert.NotNull(Parse(toolbox.GetPrinters()).SelectSingleNode("/Printers/Printer[Name='Sales&Ops']"));
+            }
+            finally
+            {
+                Lpadmin("-x \"Sales&Ops\"");
+            }
             Assert.Equal("PDF", toolbox.GetDefaultPrinterName());
             Assert.Equal("Portrait", toolbox.GetDefaultPageOrientation("PDF"));
             var printer = Parse(toolbox.GetPrinters()).SelectSingleNode("/Printers/Printer[Name='PDF']");

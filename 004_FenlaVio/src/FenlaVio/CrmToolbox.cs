@@ -435,7 +435,7 @@ namespace FenlaVio
         fetchXml.Append("<attribute name='address1_country' />");
         fetchXml.Append("<attribute name='address1_stateorprovince' />");
         fetchXml.Append("<attribute name='address1_telephone1' />");
-        fetchXml.Append("<attribute name='address2_postalcode' />");
+        fetchXml.Append("<attribute name='address1_postalcode' />");
         
         fetchXml.Append("<filter>");
         // The ID is matched with eq, so at most one Detail is produced, and an unknown ID yields
@@ -463,7 +463,7 @@ namespace FenlaVio
           details.Append("<BusinessPhone>" + FormatSpecialChars(GetNodeValue(node, "address1_telephone1", "")) + "</BusinessPhone>");
           details.Append("<City>" + FormatSpecialChars(GetNodeValue(node, "address1_city", "")) + "</City>");
           details.Append("<StateOrProvince>" + FormatSpecialChars(GetNodeValue(node, "address1_stateorprovince", "")) + "</StateOrProvince>");
-          details.Append("<PostalCode>" + FormatSpecialChars(GetNodeValue(node, "address2_postalcode", "")) + "</PostalCode>");
+          details.Append("<PostalCode>" + FormatSpecialChars(GetNodeValue(node, "address1_postalcode", "")) + "</PostalCode>");
           details.Append("<Country>" + FormatSpecialChars(GetNodeValue(node, "address1_country", "")) + "</Country>");
           details.Append("</Detail>");
         }
@@ -599,7 +599,7 @@ namespace FenlaVio
         fetchXml.Append("<attribute name='address1_country' />");
         fetchXml.Append("<attribute name='address1_stateorprovince' />");
         fetchXml.Append("<attribute name='address1_telephone1' />");
-        fetchXml.Append("<attribute name='address2_postalcode' />");
+        fetchXml.Append("<attribute name='address1_postalcode' />");
 
         fetchXml.Append("<attribute name='fullname' />");
 
@@ -630,7 +630,7 @@ namespace FenlaVio
           details.Append("<BusinessPhone>" + FormatSpecialChars(GetNodeValue(node, "address1_telephone1", "")) + "</BusinessPhone>");
           details.Append("<City>" + FormatSpecialChars(GetNodeValue(node, "address1_city", "")) + "</City>");
           details.Append("<StateOrProvince>" + FormatSpecialChars(GetNodeValue(node, "address1_stateorprovince", "")) + "</StateOrProvince>");
-          details.Append("<PostalCode>" + FormatSpecialChars(GetNodeValue(node, "address2_postalcode", "")) + "</PostalCode>");
+          details.Append("<PostalCode>" + FormatSpecialChars(GetNodeValue(node, "address1_postalcode", "")) + "</PostalCode>");
           details.Append("<Country>" + FormatSpecialChars(GetNodeValue(node, "address1_country", "")) + "</Country>");
           details.Append("</Detail>");
         }
@@ -1317,7 +1317,8 @@ namespace FenlaVio
             if (response.EntityMetadata.ManyToOneRelationships[i].SecurityType == SecurityTypes.Append)
             {
               //File the ReferencedEntity value for entities that are appendable and available for Advanced Find
-              entities.Add(response.EntityMetadata.ManyToOneRelationships[i].ReferencedEntity);
+              if (!entities.Contains(response.EntityMetadata.ManyToOneRelationships[i].ReferencedEntity))
+                entities.Add(response.EntityMetadata.ManyToOneRelationships[i].ReferencedEntity);
             }
           }
         }
@@ -1332,7 +1333,7 @@ namespace FenlaVio
           results.Append("<Entity>");
           // Makes one metadata call per entity. If one lookup fails, its Display is "" and Error
           // is set, but the remaining entities are still listed.
-          results.Append("<Display>" + GetEntityDisplayName(entity) + "</Display>");
+          results.Append("<Display>" + FormatSpecialChars(GetEntityDisplayName(entity)) + "</Display>");
           string str2 = "<Value>" + entity + "</Value>";
           results.Append(str2);
           results.Append("</Entity>");

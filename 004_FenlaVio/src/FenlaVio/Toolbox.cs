@@ -174,18 +174,18 @@ namespace FenlaVio
                 foreach (string printer in printerList)
                 {
                     sb.Append("<Printer>");
-                    sb.Append("<Name>" + printer + "</Name>");
+                    sb.Append("<Name>" + EscapeXmlChars(printer) + "</Name>");
                     // There is no IsValid check here. If any one printer throws, the loop ends,
                     // the method returns "" and Error holds the exception text.
                     System.Drawing.Printing.PrinterSettings printerSettings = new System.Drawing.Printing.PrinterSettings();
                     printerSettings.PrinterName = printer;
 
                     sb.Append("<DefaultPaperSource>");
-                    sb.Append(printerSettings.DefaultPageSettings.PaperSource.SourceName);
+                    sb.Append(EscapeXmlChars(printerSettings.DefaultPageSettings.PaperSource.SourceName));
                     sb.Append("</DefaultPaperSource>");
 
                     sb.Append("<DefaultPaperSize>");
-                    sb.Append(printerSettings.DefaultPageSettings.PaperSize.PaperName);
+                    sb.Append(EscapeXmlChars(printerSettings.DefaultPageSettings.PaperSize.PaperName));
                     sb.Append("</DefaultPaperSize>");
 
                     sb.Append("<DefaultOrientation>");
@@ -232,7 +232,7 @@ namespace FenlaVio
                 foreach (string ps in arrayList)
                 {
                     sb.Append("<PaperSource>");
-                    sb.Append("<Name>" + ps + "</Name>");
+                    sb.Append("<Name>" + EscapeXmlChars(ps) + "</Name>");
                     sb.Append("</PaperSource>");
                 }
                 sb.Append("</PaperSources>");

@@ -320,10 +320,10 @@ namespace FenlaVio.Email
                 case ".doc": mimetype = "application/vnd.ms-msword"; break;
                 case ".docx": mimetype = "application/vnd.openxmlformats-officedocument.wordprocessingml.document"; break;
                 case ".pdf": mimetype = "application/pdf"; break;
-                case ".htm": mimetype = "application/html"; break;
-                case ".html": mimetype = "application/html"; break;
-                case ".tif": mimetype = "application/tiff"; break;
-                case ".tiff": mimetype = "application/tiff"; break;
+                case ".htm": mimetype = "text/html"; break;
+                case ".html": mimetype = "text/html"; break;
+                case ".tif": mimetype = "image/tiff"; break;
+                case ".tiff": mimetype = "image/tiff"; break;
                 case ".bmp": mimetype = "image/bmp"; break;
                 case ".gif": mimetype = "image/gif"; break;
                 case ".jpg": mimetype = "image/jpeg"; break;

@@ -57,6 +57,7 @@ namespace FenlaVio.Email
                         // A fixed 5000 ms wait gives the new process time to start before the COM
                         // object is created. No readiness check follows it.
                         Process.Start(info);
+                        myKey.Close();
 
                         //wait while it starts up
                         Thread.Sleep(5000);
@@ -91,7 +92,7 @@ namespace FenlaVio.Email
                     for (int i = 0; i < recipientsNode.ChildNodes.Count; i++)
                     {
                         emailAddress = recipientsNode.ChildNodes[i].InnerText;
-                        if (emailAddress.Substring(0, 4) == "EX:/")
+                        if (emailAddress.StartsWith("EX:/", StringComparison.Ordinal))
                         {
                             if (ad == null)
                             {
@@ -111,7 +112,7 @@ namespace FenlaVio.Email
                     for (int i = 0; i < recipientsNode.ChildNodes.Count; i++)
                     {
                         emailAddress = recipientsNode.ChildNodes[i].InnerText;
-                        if (emailAddress.Substring(0, 4) == "EX:/")
+                        if (emailAddress.StartsWith("EX:/", StringComparison.Ordinal))
                         {
                             if (ad == null)
                             {
@@ -131,7 +132,7 @@ namespace FenlaVio.Email
                     for (int i = 0; i < recipientsNode.ChildNodes.Count; i++)
                     {
                         emailAddress = recipientsNode.ChildNodes[i].InnerText;
-                        if (emailAddress.Substring(0, 4) == "EX:/")
+                        if (emailAddress.StartsWith("EX:/", StringComparison.Ordinal))
                         {
                             if (ad == null)
                             {

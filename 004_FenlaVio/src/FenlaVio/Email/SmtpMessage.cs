@@ -129,7 +129,7 @@ namespace FenlaVio.Email
                 }
 
                 //set up smtp
-                SmtpClient smtp = new SmtpClient(server,port);
+                using SmtpClient smtp = new SmtpClient(server,port);
                 string userName = t.GetNodeValue(emailOptionsNode, "UserName", "");
                 // Credentials are always set, even when the user name and password are empty.
                 smtp.Credentials = new NetworkCredential(userName, password);
@@ -176,6 +176,12 @@ namespace FenlaVio.Email
             catch (System.Exception ex)
             {
                 error = ex.ToString();
+            }
+            finally
+            {
+                // Closes the attachment files; Mono's MailMessage.Dispose leaves them open.
+                mail.Attachments.Dispose();
+                mail.Dispose();
             }
 
         }

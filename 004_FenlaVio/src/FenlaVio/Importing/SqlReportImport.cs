@@ -213,13 +213,14 @@ namespace FenlaVio.Importing
                     sb.Append("<Name>" + t.EscapeXmlChars(parameter.Name) + "</Name>");
                     sb.Append("<Prompt>" + t.EscapeXmlChars(parameter.Prompt) + "</Prompt>");
                     sb.Append("<IsRequired>");
-                    if (parameter.Nullable == true && parameter.AllowBlank == true)
+                    // As in the Crystal import, a parameter that accepts null is not required.
+                    if (parameter.Nullable == true)
                     {
-                        sb.Append("True");
+                        sb.Append("False");
                     }
                     else
                     {
-                        sb.Append("False");
+                        sb.Append("True");
                     }
                     sb.Append("</IsRequired>");
                     sb.Append("<IsMultiValue>");
