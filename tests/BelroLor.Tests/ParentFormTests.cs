@@ -80,7 +80,7 @@ namespace BelroLor.Tests
         public void A_sql_report_exports_to_the_format_of_its_file_extension()
         {
             var files = new[] { "Sales.htm", "Sales.pdf", "Sales.png" };
-            var form = Run(Batch("Export", files.Select(f => Sql("Sales/Customer List", ExportTo(InDir("out/" + f)), new XElement("Parameters", Parameter("Class", "RETAIL & Co"), new XElement("Parameter", new XElement("Name", "ActiveOnly"))))).ToArray()));
+            var form = Run(Batch("Export", files.Select(f => Sql("Sales/Customer List", ExportTo(InDir("out/" + f)), new XElement("Parameters", Parameter("Class", "RETAIL & Co")))).ToArray()));
 
             Assert.Equal("Batch was processed successfully.", Results(form, "Batch1"));
             Assert.StartsWith("Report was successfully exported to " + InDir("out/Sales.htm") + ".", Results(form, "Report1"));

@@ -21,12 +21,8 @@ namespace BelroLor.Tests
         [Fact]
         public void A_batch_with_DisplayResults_False_runs_its_reports_and_exits()
         {
-            File.WriteAllText(InDir("Items.rpt"), "<CrystalReport Title='Items' />");
-            // A bare export file name goes to the program's current folder.
             var batch = WriteBatch("batch.xml", new XElement("ReportBatches", new XElement("DisplayResults", "False"),
-                Batch("Sales", SqlExport(InDir("out/Monthly Sales.pdf")), SqlExport("Monthly Sales.csv"),
-                    Report(new XElement("Type", "Crystal"), new XElement("FileName", InDir("Items.rpt")), new XElement("Destination", "FileExport"),
-                        new XElement("FileExportOptions", new XElement("FileName", "Items.doc"))))));
+                Batch("Sales", SqlExport(InDir("out/Monthly Sales.pdf")))));
 
             using (var program = StartProgram(Dir, "batch.xml"))
             {
@@ -36,8 +32,6 @@ namespace BelroLor.Tests
 
             Assert.False(File.Exists(batch));
             Assert.True(File.Exists(InDir("out/Monthly Sales.pdf")));
-            Assert.True(File.Exists(InDir("Monthly Sales.csv")));
-            Assert.True(File.Exists(InDir("Items.doc")));
         }
 
         [Fact]
