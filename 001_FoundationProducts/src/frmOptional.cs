@@ -5,7 +5,6 @@ namespace FoundationProducts
     using System.Diagnostics;
     using System.Drawing;
     using System.IO;
-    using System.Runtime.CompilerServices;
     using System.Windows.Forms;
     using System.Xml;
 
@@ -90,9 +89,9 @@ namespace FoundationProducts
 
         private void InitializeComponent()
         {
-            ComponentResourceManager manager = new ComponentResourceManager(typeof(frmOptional));
-            DataGridViewCellStyle style = new DataGridViewCellStyle();
-            DataGridViewCellStyle style2 = new DataGridViewCellStyle();
+            ComponentResourceManager resources = new ComponentResourceManager(typeof(frmOptional));
+            DataGridViewCellStyle columnHeadersStyle = new DataGridViewCellStyle();
+            DataGridViewCellStyle statusStyle = new DataGridViewCellStyle();
             this.folderBrowser = new FolderBrowserDialog();
             this.panel1 = new Panel();
             this.btnRequiredItems = new Button();
@@ -140,7 +139,7 @@ namespace FoundationProducts
             this.lblWebsite.VisitedLinkColor = Color.Black;
             this.lblWebsite.LinkClicked += new LinkLabelLinkClickedEventHandler(this.lblWebsite_LinkClicked);
             this.pictureBox1.Dock = DockStyle.Left;
-            this.pictureBox1.Image = (Image) manager.GetObject("pictureBox1.Image");
+            this.pictureBox1.Image = (Image) resources.GetObject("pictureBox1.Image");
             this.pictureBox1.Location = new Point(0, 0);
             this.pictureBox1.Name = "pictureBox1";
             this.pictureBox1.Size = new Size(0xa7, 0x13a);
@@ -160,14 +159,14 @@ namespace FoundationProducts
             this.dGridFiles.AllowUserToAddRows = false;
             this.dGridFiles.AllowUserToDeleteRows = false;
             this.dGridFiles.AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill;
-            style.Alignment = DataGridViewContentAlignment.TopLeft;
-            style.BackColor = SystemColors.Control;
-            style.Font = new Font("Microsoft Sans Serif", 8.25f, FontStyle.Regular, GraphicsUnit.Point, 0);
-            style.ForeColor = SystemColors.WindowText;
-            style.SelectionBackColor = SystemColors.Highlight;
-            style.SelectionForeColor = SystemColors.HighlightText;
-            style.WrapMode = DataGridViewTriState.True;
-            this.dGridFiles.ColumnHeadersDefaultCellStyle = style;
+            columnHeadersStyle.Alignment = DataGridViewContentAlignment.TopLeft;
+            columnHeadersStyle.BackColor = SystemColors.Control;
+            columnHeadersStyle.Font = new Font("Microsoft Sans Serif", 8.25f, FontStyle.Regular, GraphicsUnit.Point, 0);
+            columnHeadersStyle.ForeColor = SystemColors.WindowText;
+            columnHeadersStyle.SelectionBackColor = SystemColors.Highlight;
+            columnHeadersStyle.SelectionForeColor = SystemColors.HighlightText;
+            columnHeadersStyle.WrapMode = DataGridViewTriState.True;
+            this.dGridFiles.ColumnHeadersDefaultCellStyle = columnHeadersStyle;
             this.dGridFiles.ColumnHeadersHeightSizeMode = DataGridViewColumnHeadersHeightSizeMode.AutoSize;
             this.dGridFiles.Columns.AddRange(new DataGridViewColumn[] { this.hdrFilename, this.hdrFileLabel, this.hdrVersion, this.hdrStatus });
             this.dGridFiles.Location = new Point(0xbb, 0x39);
@@ -190,8 +189,8 @@ namespace FoundationProducts
             this.hdrVersion.FillWeight = 50f;
             this.hdrVersion.HeaderText = "Version";
             this.hdrVersion.Name = "hdrVersion";
-            style2.Font = new Font("Microsoft Sans Serif", 8.25f, FontStyle.Italic, GraphicsUnit.Point, 0);
-            this.hdrStatus.DefaultCellStyle = style2;
+            statusStyle.Font = new Font("Microsoft Sans Serif", 8.25f, FontStyle.Italic, GraphicsUnit.Point, 0);
+            this.hdrStatus.DefaultCellStyle = statusStyle;
             this.hdrStatus.FillWeight = 140f;
             this.hdrStatus.HeaderText = "Status";
             this.hdrStatus.Name = "hdrStatus";
@@ -204,7 +203,7 @@ namespace FoundationProducts
             base.Controls.Add(this.lblIntro);
             base.Controls.Add(this.pictureBox1);
             base.Controls.Add(this.panel1);
-            base.Icon = (Icon) manager.GetObject("$this.Icon");
+            base.Icon = (Icon) resources.GetObject("$this.Icon");
             base.Name = "frmOptional";
             base.StartPosition = FormStartPosition.CenterScreen;
             this.Text = "Installation Wizard";
@@ -230,8 +229,8 @@ namespace FoundationProducts
             {
                 Globals.SourceFolderPath = Path.GetDirectoryName(Application.ExecutablePath) + @"\Resources";
             }
-            string str = Globals.SourceFolderPath + @"\Configuration.xml";
-            if (!File.Exists(str))
+            string fileName = Globals.SourceFolderPath + @"\Configuration.xml";
+            if (!File.Exists(fileName))
             {
                 MessageBox.Show("The required configuration file is missing.", "An error occurred");
                 Application.Exit();
@@ -240,32 +239,31 @@ namespace FoundationProducts
                 return;
             }
             this._xDoc = new XmlDocument();
-            this._xDoc.Load(str);
-            XmlNode node = this._xDoc.SelectSingleNode("Configuration/ProductInfo");
-            string nodeValue = this._tools.GetNodeValue(node, "ProductName", "");
-            string str3 = this._tools.GetNodeValue(node, "GpVersion", "");
-            this.Text = "Alrovan Software " + nodeValue + " Optional Downloads";
-            this.lblIntro.Text = "Welcome to the " + nodeValue + " optional downloads.";
+            this._xDoc.Load(fileName);
+            XmlNode productInfo = this._xDoc.SelectSingleNode("Configuration/ProductInfo");
+            string productName = this._tools.GetNodeValue(productInfo, "ProductName", "");
+            this.Text = "Alrovan Software " + productName + " Optional Downloads";
+            this.lblIntro.Text = "Welcome to the " + productName + " optional downloads.";
             // Clearing first keeps repeated calls from adding the same rows twice.
             this.dGridFiles.Rows.Clear();
-            foreach (XmlNode node2 in this._xDoc.SelectNodes("Configuration/OptionalFiles/File"))
+            foreach (XmlNode file in this._xDoc.SelectNodes("Configuration/OptionalFiles/File"))
             {
                 DataGridViewTextBoxCell cell;
                 // Cells must be added in column order (Filename, File, Version, Status), because
                 // the click handler reads cell 0.
                 DataGridViewRow row = new DataGridViewRow();
-                (cell = new DataGridViewTextBoxCell()).Value = this._tools.GetNodeValue(node2, "Name", "");
+                cell = new DataGridViewTextBoxCell { Value = this._tools.GetNodeValue(file, "Name", "") };
                 row.Cells.Add(cell);
-                DataGridViewLinkCell cell2 = new DataGridViewLinkCell();
-                cell2.ActiveLinkColor = Color.Blue;
-                cell2.VisitedLinkColor = Color.Blue;
-                cell2.Value = this._tools.GetNodeValue(node2, "Label", "");
-                cell2.ToolTipText = this._tools.GetNodeValue(node2, "Description", "");
-                row.Cells.Add(cell2);
-                (cell = new DataGridViewTextBoxCell()).Value = this._tools.GetNodeValue(node2, "Version", "");
+                DataGridViewLinkCell linkCell = new DataGridViewLinkCell();
+                linkCell.ActiveLinkColor = Color.Blue;
+                linkCell.VisitedLinkColor = Color.Blue;
+                linkCell.Value = this._tools.GetNodeValue(file, "Label", "");
+                linkCell.ToolTipText = this._tools.GetNodeValue(file, "Description", "");
+                row.Cells.Add(linkCell);
+                cell = new DataGridViewTextBoxCell { Value = this._tools.GetNodeValue(file, "Version", "") };
                 row.Cells.Add(cell);
-                (cell = new DataGridViewTextBoxCell()).Value = "";
-                string displayName = this._tools.GetNodeValue(node2, "IfInstalledDisplayName", "");
+                cell = new DataGridViewTextBoxCell { Value = "" };
+                string displayName = this._tools.GetNodeValue(file, "IfInstalledDisplayName", "");
                 if (displayName != "")
                 {
                     if (this._tools.AlreadyInstalled(displayName))
