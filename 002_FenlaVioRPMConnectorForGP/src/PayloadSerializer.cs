@@ -75,24 +75,24 @@ namespace FenlaVio.RPMConnectorForGP
                 var pairStart = 1;
                 // Pairs are parsed for every record type before the type is checked, so any record
                 // with an odd token count throws, even an unknown type.
-                var p = ParseKeyValuePairs(parts, pairStart);
+                var pairs = ParseKeyValuePairs(parts, pairStart);
 
                 if (recType.Equals("H", StringComparison.OrdinalIgnoreCase))
                 {
                     // A later H key overwrites an earlier one; keys compare case-insensitively.
-                    foreach (var kvp in p)
+                    foreach (var kvp in pairs)
                         document[kvp.Key] = ConvertBestType(kvp.Key, kvp.Value);
                     continue;
                 }
 
                 if (recType.Equals("L", StringComparison.OrdinalIgnoreCase))
                 {
-                    if (!p.TryGetValue("LineNumber", out var ln) || string.IsNullOrWhiteSpace(ln))
+                    if (!pairs.TryGetValue("LineNumber", out var ln) || string.IsNullOrWhiteSpace(ln))
                         throw new FormatException("L record missing LineNumber.");
 
                     // Build the line dictionary
                     var lineNode = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
-                    foreach (var kvp in p)
+                    foreach (var kvp in pairs)
                         lineNode[kvp.Key] = ConvertBestType(kvp.Key, kvp.Value);
 
                     // Output line order is the dictionary's enumeration order. A replaced
@@ -103,7 +103,7 @@ namespace FenlaVio.RPMConnectorForGP
                     else if (recType.Equals("A", StringComparison.OrdinalIgnoreCase))
                     {
                         // Expect LineNumber=... to identify which line this attribute belongs to.
-                        if (!p.TryGetValue("LineNumber", out var ln) || string.IsNullOrWhiteSpace(ln))
+                        if (!pairs.TryGetValue("LineNumber", out var ln) || string.IsNullOrWhiteSpace(ln))
                             throw new FormatException("A record missing LineNumber.");
 
                         // Parse attributes from remaining tokens (may include multiple attributes)

@@ -48,24 +48,23 @@ namespace FenlaVio.RPMConnectorForGP
             {
                 string url = webServceURL + $"/api/RPMPricingDiagnostics?Filter_ID={diagnosticID}";
 
-                using var request = new HttpClient();
+                using var httpClient = new HttpClient();
 
-                request.DefaultRequestHeaders.Remove("CompanyID");
-                request.DefaultRequestHeaders.Add("CompanyID", companyID);
+                httpClient.DefaultRequestHeaders.Remove("CompanyID");
+                httpClient.DefaultRequestHeaders.Add("CompanyID", companyID);
 
-                using var methodResponse = request.GetAsync(url).GetAwaiter().GetResult();
-                var responseBodyAsText = methodResponse.Content.ReadAsStringAsync().GetAwaiter().GetResult().ToString();
+                using var response = httpClient.GetAsync(url).GetAwaiter().GetResult();
+                var responseBodyAsText = response.Content.ReadAsStringAsync().GetAwaiter().GetResult();
 
                 // The body is read before the status check, but an error body is not used in the
                 // exception.
-                methodResponse.EnsureSuccessStatusCode();
+                response.EnsureSuccessStatusCode();
 
                 // Literal \n escapes in the JSON text are replaced with "||||", so multi-line fields
                 // come back with that marker in place of newlines.
-                var responseBodyAsText2 = responseBodyAsText.Replace("\\n", "||||");
-                PricingDiagnosticsResult diagnosticsResult = new PricingDiagnosticsResult();
-                JavaScriptSerializer _js = new JavaScriptSerializer();
-                List<PricingDiagnosticsResult> diagnosticsResults = _js.Deserialize<List<PricingDiagnosticsResult>>(responseBodyAsText2);
+                var responseBodyWithMarkers = responseBodyAsText.Replace("\\n", "||||");
+                JavaScriptSerializer serializer = new JavaScriptSerializer();
+                List<PricingDiagnosticsResult> diagnosticsResults = serializer.Deserialize<List<PricingDiagnosticsResult>>(responseBodyWithMarkers);
 
                 return diagnosticsResults[0];
             }
@@ -110,25 +109,24 @@ namespace FenlaVio.RPMConnectorForGP
 
                     var content = new StringContent(xmlPayload, Encoding.UTF8, "application/json");
 
-                    // 1) Send as POST
-                    // 2) Do not buffer response; stream directly to file
-                    HttpResponseMessage method;
+                    // Send as POST; do not buffer the response, it is streamed directly to the file
+                    HttpResponseMessage response;
                     try
                     {
-                        var req = new HttpRequestMessage(HttpMethod.Post, url) { Content = content };
+                        var request = new HttpRequestMessage(HttpMethod.Post, url) { Content = content };
 
-                        method = httpClient
-                            .SendAsync(req, HttpCompletionOption.ResponseHeadersRead)
+                        response = httpClient
+                            .SendAsync(request, HttpCompletionOption.ResponseHeadersRead)
                             .GetAwaiter().GetResult();
                     }
                     catch (TaskCanceledException ex)
                     {
-                        // 3) Explicit timeout/cancel message
+                        // Explicit timeout/cancel message
                         return "Request timed out or was cancelled: " + ex.Message;
                     }
 
-                    // 2) Stream directly to file without loading everything into memory
-                    using (var responseStream = method.Content.ReadAsStreamAsync().Result)
+                    // Stream directly to file without loading everything into memory
+                    using (var responseStream = response.Content.ReadAsStreamAsync().Result)
                     using (var fileStream = File.Create(xmlResultsFilePath))
                     {
                         // The response is written to the file before the status check, so a failed
@@ -136,8 +134,8 @@ namespace FenlaVio.RPMConnectorForGP
                         responseStream.CopyTo(fileStream);
                     }
 
-                    // 4) Check response status code
-                    method.EnsureSuccessStatusCode();
+                    // Check response status code
+                    response.EnsureSuccessStatusCode();
 
                     // Success
                     return null;
@@ -175,7 +173,7 @@ namespace FenlaVio.RPMConnectorForGP
 
             try
             {
-                // 1) Build JSON body from the pipe payload file
+                // Build JSON body from the pipe payload file
                 string jsonBody = PayloadSerializer.BuildJsonFromPayloadFile(payloadTxtFilePath, indented: false);
 
                 // Save the JSON payload next to the payload file for diagnostics
@@ -183,7 +181,7 @@ namespace FenlaVio.RPMConnectorForGP
                 // Overwrites any existing .json file with the same base name as the payload.
                 File.WriteAllText(payloadJsonFilePath, jsonBody, Encoding.UTF8);
 
-                // 2) Call the NEW Web API endpoint (JSON → JSON)
+                // Call the JSON Web API endpoint (JSON → JSON)
                 string url = webServceURL.TrimEnd('/') + "/RPMPriceJSON";
 
                 using (var httpClient = new HttpClient())
@@ -197,12 +195,12 @@ namespace FenlaVio.RPMConnectorForGP
 
                     var content = new StringContent(jsonBody, Encoding.UTF8, "application/json");
 
-                    HttpResponseMessage method;
+                    HttpResponseMessage response;
                     try
                     {
-                        var req = new HttpRequestMessage(HttpMethod.Post, url) { Content = content };
-                        method = httpClient
-                            .SendAsync(req, HttpCompletionOption.ResponseHeadersRead)
+                        var request = new HttpRequestMessage(HttpMethod.Post, url) { Content = content };
+                        response = httpClient
+                            .SendAsync(request, HttpCompletionOption.ResponseHeadersRead)
                             .GetAwaiter().GetResult();
                     }
                     catch (TaskCanceledException ex)
@@ -210,28 +208,28 @@ namespace FenlaVio.RPMConnectorForGP
                         return "Request timed out or was cancelled: " + ex.Message;
                     }
 
-                    // 3) Log HTTP failures as returnMessages
-                    if (!method.IsSuccessStatusCode)
+                    // HTTP failures are returned as the error message
+                    if (!response.IsSuccessStatusCode)
                     {
-                        var body = method.Content.ReadAsStringAsync().Result;
+                        var body = response.Content.ReadAsStringAsync().Result;
                         // On HTTP failure nothing is written, and the payload JSON is kept because
                         // successfulPrice stays false.
-                        return $"HTTP {(int)method.StatusCode} {method.ReasonPhrase}: {body}";
+                        return $"HTTP {(int)response.StatusCode} {response.ReasonPhrase}: {body}";
                     }
 
-                    // 4) Ensure locations exist BEFORE writing outputs
+                    // Ensure locations exist before writing outputs
                     string resultsDir = Path.GetDirectoryName(resultsJsonFilePath);
                     if (!string.IsNullOrEmpty(resultsDir))
                         Directory.CreateDirectory(resultsDir);
 
-                    // 5) Stream the response directly to the results JSON file
-                    using (var responseStream = method.Content.ReadAsStreamAsync().Result)
+                    // Stream the response directly to the results JSON file
+                    using (var responseStream = response.Content.ReadAsStreamAsync().Result)
                     using (var fileStream = File.Create(resultsJsonFilePath))
                     {
                         responseStream.CopyTo(fileStream);
                     }
 
-                    // 6) Write sidecar TXT
+                    // Write sidecar TXT
                     PayloadSerializer.WriteSidecarTxtFromJsonResponse(resultsJsonFilePath, resultsTxtFilePath);
 
                     // Set only after the results TXT is fully written, so cleanup never removes
