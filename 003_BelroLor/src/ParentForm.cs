@@ -415,7 +415,6 @@ namespace BelroLor
 					WordReport wr = new WordReport();
 					wr.Name = branchName;
 					wr.ReportNode = reportNode;
-					wr.ReportNode = reportNode;
 					wr.LoadReport();
 					error = wr.Error;
 					detailForm = GetDetailForm(branchName, reportDisplayName, error);

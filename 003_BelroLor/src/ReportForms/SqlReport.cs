@@ -92,7 +92,7 @@ namespace BelroLor.ReportForms
                 // Configure other options
                 string displayName = tools.GetNodeValue(reportNode, "DisplayName", "");
                 if (displayName != "")
-                    ((Report)reportViewer1.ServerReport).DisplayName = displayName;
+                    reportViewer1.ServerReport.DisplayName = displayName;
 
                 string serverUrl = tools.GetNodeValue(reportNode, "ServerUrl", "");
                 if (serverUrl == "")
@@ -222,7 +222,7 @@ namespace BelroLor.ReportForms
 
                 // Set parameters
                 if(reportParameters != null)
-                    ((Report)reportViewer1.ServerReport).SetParameters(reportParameters);
+                    reportViewer1.ServerReport.SetParameters(reportParameters);
             }
             catch (ReportServerException rsEx)
             {
