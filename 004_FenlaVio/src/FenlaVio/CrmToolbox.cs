@@ -281,10 +281,10 @@ namespace FenlaVio
 
         discoverySvc = new FenlaVio.DiscoverySvc.CrmDiscoveryService();
 
-        string intUrl;
-        intUrl = webServiceUrl.Substring(0, webServiceUrl.LastIndexOf("/"));
-        intUrl += @"/AD/CrmDiscoveryService.asmx";
-        discoverySvc.Url = intUrl;
+        string discoveryUrl;
+        discoveryUrl = webServiceUrl.Substring(0, webServiceUrl.LastIndexOf("/"));
+        discoveryUrl += @"/AD/CrmDiscoveryService.asmx";
+        discoverySvc.Url = discoveryUrl;
 
         if (userName == "")
         {
@@ -1108,7 +1108,7 @@ namespace FenlaVio
         StringBuilder results = new StringBuilder();
         results.Append("<Entities>");
 
-        ArrayList sortStr = new ArrayList();
+        ArrayList templateTypes = new ArrayList();
 
         EmailTemplateType ett;
         foreach (XmlNode node in resultNodes)
@@ -1119,18 +1119,18 @@ namespace FenlaVio
           // its filter.
           ett.display = GetNodeValue(node, "templatetypecode", "name");
           ett.value = GetNodeValue(node, "templatetypecode", "");
-          sortStr.Add(ett);
+          templateTypes.Add(ett);
         }
 
         // Sort the array
-        sortStr.Sort();
+        templateTypes.Sort();
 
         string entity;
-        foreach (EmailTemplateType ett2 in sortStr)
+        foreach (EmailTemplateType templateType in templateTypes)
         {
           entity = "<Entity>";
-          entity += "<Display>" + FormatSpecialChars(ett2.display) + "</Display>";
-          entity += "<Value>" + ett2.value + "</Value></Entity>";
+          entity += "<Display>" + FormatSpecialChars(templateType.display) + "</Display>";
+          entity += "<Value>" + templateType.value + "</Value></Entity>";
 
           // Only include the element if it does not go over the size limit
           // for a managed property.
@@ -1257,13 +1257,12 @@ namespace FenlaVio
         
         StringBuilder results = new StringBuilder();
         results.Append("<Entities>");
-        foreach (OrganizationExtendedDetail andr in response.OrganizationExtendedDetails)
+        foreach (OrganizationExtendedDetail organizationDetail in response.OrganizationExtendedDetails)
         {
           results.Append("<Entity>");
-          results.Append("<Display>" + FormatSpecialChars(andr.OrganizationName.ToString()) + "</Display>");
+          results.Append("<Display>" + FormatSpecialChars(organizationDetail.OrganizationName) + "</Display>");
           // OrganizationId is written as is, without FormatGuidString.
-          string str2 = ("<Value>" + andr.OrganizationId + "</Value>");
-          results.Append(str2);
+          results.Append("<Value>" + organizationDetail.OrganizationId + "</Value>");
           results.Append("</Entity>");
         }
         results.Append("</Entities>");
@@ -1334,8 +1333,7 @@ namespace FenlaVio
           // Makes one metadata call per entity. If one lookup fails, its Display is "" and Error
           // is set, but the remaining entities are still listed.
           results.Append("<Display>" + FormatSpecialChars(GetEntityDisplayName(entity)) + "</Display>");
-          string str2 = "<Value>" + entity + "</Value>";
-          results.Append(str2);
+          results.Append("<Value>" + entity + "</Value>");
           results.Append("</Entity>");
         }
         results.Append("</Entities>");

@@ -70,7 +70,7 @@ namespace FenlaVio
             }
             catch (Exception e)
             {
-                error = e.ToString();;
+                error = e.ToString();
             }
             return paperSource;
         }
@@ -92,7 +92,7 @@ namespace FenlaVio
             }
             catch (Exception e)
             {
-                error = e.ToString();;
+                error = e.ToString();
             }
 
             return pageOrientation;

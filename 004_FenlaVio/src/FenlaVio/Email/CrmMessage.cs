@@ -279,7 +279,7 @@ namespace FenlaVio.Email
                             attach.filename = attachName;
                             attach.mimetype = attachFileType;
                             attach.body = attachBodyString;
-                            System.Guid attachId = crmSvc.Create(attach);
+                            crmSvc.Create(attach);
                         }
                     }
                 }

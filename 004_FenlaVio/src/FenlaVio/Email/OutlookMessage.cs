@@ -201,7 +201,7 @@ namespace FenlaVio.Email
                         {
                             string attachName = attachment.Substring(attachment.LastIndexOf("\\") + 1);
                             int attachType = (int)Microsoft.Office.Interop.Outlook.OlAttachmentType.olByValue;
-                            Attachment sendAttachment = mail.Attachments.Add(attachment, attachType, pos, attachName);
+                            mail.Attachments.Add(attachment, attachType, pos, attachName);
                             pos++;
                         }
                     }

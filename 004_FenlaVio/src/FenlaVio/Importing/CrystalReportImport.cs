@@ -87,7 +87,7 @@ namespace FenlaVio.Importing
                                 {
                                     arrReport.Append("<RangeValue>");
                                     ParameterRangeValue prv = (ParameterRangeValue)pv;
-                                    arrReport.Append("<StartValue>" + t.EscapeXmlChars(prv.StartValue.ToString()) + "</StartValue>"); ;
+                                    arrReport.Append("<StartValue>" + t.EscapeXmlChars(prv.StartValue.ToString()) + "</StartValue>");
                                     arrReport.Append("<EndValue>" + t.EscapeXmlChars(prv.EndValue.ToString()) + "</EndValue>");
                                     arrReport.Append("</RangeValue>");
                                 }
