@@ -15,11 +15,11 @@ namespace FenlaVio.Registration
 
             // HTTP details are copied only from a WebApiRequestNotSuccessfulException. For other
             // errors, StatusCode stays 0.
-            if (error is WebApiRequestNotSuccessfulException brnse)
+            if (error is WebApiRequestNotSuccessfulException webError)
             {
-                this.HttpError = brnse.HttpError;
-                this.ResponseContent = brnse.ResponseContent;
-                this.StatusCode = brnse.StatusCode;
+                this.HttpError = webError.HttpError;
+                this.ResponseContent = webError.ResponseContent;
+                this.StatusCode = webError.StatusCode;
             }
         }
 

@@ -14,11 +14,11 @@ namespace FenlaVio.Registration
 
             // Only a WebApiRequestNotSuccessfulException carries HTTP details. For any other
             // error, HttpError and ResponseContent stay null and StatusCode stays 0.
-            if (error is WebApiRequestNotSuccessfulException brnse)
+            if (error is WebApiRequestNotSuccessfulException webError)
             {
-                this.HttpError = brnse.HttpError;
-                this.ResponseContent = brnse.ResponseContent;
-                this.StatusCode = brnse.StatusCode;
+                this.HttpError = webError.HttpError;
+                this.ResponseContent = webError.ResponseContent;
+                this.StatusCode = webError.StatusCode;
             }
         }
 

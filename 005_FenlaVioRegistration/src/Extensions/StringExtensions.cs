@@ -11,7 +11,7 @@ namespace FenlaVio.Registration.Extensions
         internal static string TrimNullTerminatedString(this string str)
         {
             var index = str?.IndexOf('\0');
-            return index >= 0 == true ? str.Substring(0, (int)index) : str;
+            return index >= 0 ? str.Substring(0, (int)index) : str;
         }
     }
 }
